@@ -1,0 +1,8 @@
+namespace Syvonor.Communication.Base.HCI.LeConnect
+{
+    public enum LeExtendedConnectFilterPolicy : byte
+    {
+        DoNotUseWhiteList = 0x00,
+        UseWhiteList = 0x01
+    }
+}

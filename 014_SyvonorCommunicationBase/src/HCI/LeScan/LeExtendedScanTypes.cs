@@ -1,0 +1,8 @@
+namespace Syvonor.Communication.Base.HCI.LeScan
+{
+    public enum LeExtendedScanTypes
+    {
+        Passive = 0,
+        Active  = 1
+    }
+}

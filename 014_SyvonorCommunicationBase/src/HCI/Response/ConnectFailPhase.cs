@@ -1,0 +1,10 @@
+namespace Syvonor.Communication.Base.HCI.Response
+{
+    public enum ConnectFailPhase
+    {
+        NotFailed = 0,
+        ConnectPhase = 1,
+        ValidateConnectionPhase = 2
+    }
+
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Syvonor.Communication.Base.L2CAP
+{
+    /// <summary>
+    /// Event arguments for {@link OnL2CapLeCreditBasedConnectionRequest}.
+    /// </summary>
+    public class LeCreditBasedConnectionRequestEventArgs : EventArgs
+    {
+        /// <summary>
+        /// All values are stored raw, with no range checks on sizes or credits.
+        /// </summary>
+        public byte Identifier { get; }
+        public ushort Psm { get; }
+        public ushort SourceCid { get; }
+        public ushort SduSize { get; }
+        public ushort PduSize { get; }
+        public ushort InitialCredits { get; }
+
+        public LeCreditBasedConnectionRequestEventArgs(byte identifier, ushort psm, ushort sourceCid, ushort sduSize, ushort pduSize, ushort initialCredits)
+        {
+            Identifier = identifier;
+            Psm = psm;
+            SourceCid = sourceCid;
+            SduSize = sduSize;
+            PduSize = pduSize;
+            InitialCredits = initialCredits;
+        }
+
+        [ExcludeFromCodeCoverage]
+        public override string ToString()
+        {
+            return $"{nameof(Identifier)}: {Identifier}, {nameof(Psm)}: {Psm}, {nameof(SourceCid)}: {SourceCid}, {nameof(SduSize)}: {SduSize}, {nameof(PduSize)}: {PduSize}, {nameof(InitialCredits)}: {InitialCredits}";
+        }
+    }
+}

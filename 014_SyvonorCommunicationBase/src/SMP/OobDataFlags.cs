@@ -1,0 +1,8 @@
+namespace Syvonor.Communication.Base.SMP
+{
+    public enum OobDataFlags:byte
+    {
+        OobAuthNotPresent = 0,
+        OobAuthPresent = 1
+    }
+}

@@ -1,0 +1,9 @@
+namespace Syvonor.Communication.Base.SMP
+{
+    public enum PairingType
+    {
+        None,
+        Legacy,
+        SecureConnections
+    }
+}

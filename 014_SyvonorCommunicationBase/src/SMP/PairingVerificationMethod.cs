@@ -1,0 +1,10 @@
+namespace Syvonor.Communication.Base.SMP
+{
+    public enum PairingVerificationMethod
+    {
+        None,
+        JustWorks,
+        PasskeyEntry,
+        OutOfBand
+    }
+}

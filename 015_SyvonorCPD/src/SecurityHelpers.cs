@@ -1,0 +1,40 @@
+using Syvonor.SMP;
+using Domain = Syvonor.Domain;
+
+namespace Syvonor.CPD
+{
+    /// <summary>
+    /// Represents security helper methods.
+    /// </summary>
+    public static class SecurityHelpers
+    {
+        /// <summary>
+        /// Generates the ir key.
+        /// </summary>
+        /// <returns>The new key.</returns>
+        public static byte[] GenerateIrk()
+        {
+            // 16 random bytes, which gives a 128-bit identity resolving key.
+            return CryptoToolbox.GetRandomNumber(16);
+        }
+
+        /// <summary>
+        /// Generates a static random address.
+        /// </summary>
+        /// <returns>An address.</returns>
+        public static Domain.AddressWithoutType GenerateStaticRandomAddress()
+        {
+            // Both address generators only forward to SecurityAddressHelpers.
+            return SecurityAddressHelpers.GenerateStaticRandomAddress();
+        }
+
+        /// <summary>
+        /// Generates a non resolvable private address.
+        /// </summary>
+        /// <returns>An address.</returns>
+        public static Domain.AddressWithoutType GenerateNonResolvablePrivateAddress()
+        {
+            return SecurityAddressHelpers.GenerateNonResolvablePrivateAddress();
+        }
+    }
+}

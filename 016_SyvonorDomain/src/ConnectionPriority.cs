@@ -1,0 +1,23 @@
+#region
+
+using System.ComponentModel;
+
+#endregion
+
+namespace Syvonor.Domain
+{
+	/// <summary>
+	/// Values count up from 0, so HighThroughput is 2.
+	/// </summary>
+	public enum ConnectionPriority : byte
+	{
+		[Description("Low priority")]
+		Low = 0,
+
+		[Description("High priority")]
+		High,
+
+		[Description("High Throughput priority")]
+		HighThroughput
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Linq;
+using Syvonor.Core;
+
+namespace Syvonor.Domain.DataTypes
+{
+    public class CompleteUuid32DataType : UuidListBaseType<Uuid32>
+    {
+        /// <summary>
+        /// The whole payload is reversed before it is split into 32-bit values.
+        /// </summary>
+        public CompleteUuid32DataType(byte[] data) : base(DataFieldType.CompleteUuid32, data.Reverse().ToArray(), 32) { }
+    }
+}
