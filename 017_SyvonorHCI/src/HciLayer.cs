@@ -936,11 +936,11 @@ namespace Syvonor.HCI
 
             HciParameterValidator.ValidateExtendedScanParameters(parms);
 
-            // Merging of duplicate scan reports is switched on only for a passive 1M scan with
-            // MergeDuplicateScanResultEvents enabled. Every other call switches it off, so each
+            // Merging of scan reports with their scan responses is switched on only for an active
+            // 1M scan (only it gets scan responses) with MergeDuplicateScanResultEvents enabled. Every other call switches it off, so each
             // call replaces the previous choice.
             _eventManager.EnableScanMerging(parms.Phy1M != null &&
-                                            parms.Phy1M.ScanType == LeExtendedScanTypes.Passive &&
+                                            parms.Phy1M.ScanType == LeExtendedScanTypes.Active &&
                                             _options.AreFeaturesEnabled(FeatureFlags.MergeDuplicateScanResultEvents));
 
             // This command configures a single scanning PHY, Le1M, taken from Phy1M.

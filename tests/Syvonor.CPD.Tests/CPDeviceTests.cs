@@ -22,6 +22,7 @@ using Syvonor.CPD.Device.COC;
 using Syvonor.CPD.Exceptions;
 using Syvonor.CPD.Internal;
 using Syvonor.Domain;
+using Syvonor.Domain.DataTypes;
 using Syvonor.GATT.Domain;
 using Syvonor.HCI;
 using Syvonor.Logging;
@@ -63,6 +64,7 @@ namespace Syvonor.CPD.Tests {
 
         [Fact]
         public async Task InitializesAndScansThePeerInRange() {
+            Peer("txpower=-5");
             await OpenAsync();
             var updates = new ConcurrentQueue<IBleDevice>();
             var stopped = new TaskCompletionSource<ScanStopReason>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -79,6 +81,9 @@ namespace Syvonor.CPD.Tests {
             Assert.Equal(Address.Parse(PeerAddress, AddressType.Random), peer.ActualAddress);
             Assert.Equal("HA-Left", await peer.DeviceNameAsync());
             Assert.Equal(-60, peer.AdvertisingDataStore.RSSI);
+            // The advertising packet (flags) and its scan response (Tx power) arrive merged.
+            Assert.NotNull(peer.AdvertisingDataStore.AdData.DataTypes.GetLastOrDefault<FlagsDataType>());
+            Assert.Equal(-5, peer.AdvertisingDataStore.AdData.DataTypes.GetLastOrDefault<TxPowerLevelDataType>().TxPowerLevel);
             Assert.Contains(peer, updates);
         }
 

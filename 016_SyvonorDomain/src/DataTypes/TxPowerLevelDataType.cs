@@ -11,11 +11,11 @@ namespace Syvonor.Domain.DataTypes
 		public TxPowerLevelDataType(byte[] rawData)
 			: base(DataFieldType.TxPowerLevel, rawData)
 		{
-			// The field must be exactly one byte, and that byte is stored as the power level.
+			// The field must be exactly one byte, a signed power level in dBm.
 			if (rawData.Length != 1)
 				throw new DecodeDataTypeException("Incorrect size: {0}", rawData.Length);
 
-			TxPowerLevel = rawData[0];
+			TxPowerLevel = (sbyte)rawData[0];
 		}
 
 		public int TxPowerLevel { get; }
