@@ -28,13 +28,15 @@ using Syvonor.L2CAP.Signalling;
 using Syvonor.L2CAP.Signalling.Handlers;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
+namespace Syvonor.CPD.Tests
+{
     /// <summary>
     /// The real L2CAP, ATT and GATT layers of one connection. Below L2CAP the HCI communicator is
     /// replaced by the test, which plays the peer: it answers what the host sends on a channel and
     /// feeds ACL data in.
     /// </summary>
-    public class AttL2capGattTests : IDisposable {
+    public class AttL2capGattTests : IDisposable
+    {
         private static readonly ConnectionHandle Handle = new ConnectionHandle(0x40);
 
         private readonly BlockingCollection<(ushort Cid, byte[] Pdu)> _sent = new BlockingCollection<(ushort, byte[])>();
@@ -51,21 +53,27 @@ namespace Syvonor.CPD.Tests {
         private readonly IConnectionEx _connection;
         private bool _attInvalidated;
 
-        public AttL2capGattTests() {
+        public AttL2capGattTests()
+        {
             var options = new NibelungOptionsBuilder().WithAttCommandResponseTimeout(TimeSpan.FromSeconds(3)).Build();
-            var communicator = Fake<ICommunicator>((m, a) => {
-                if (m.Name == nameof(ICommunicator.SetL2CapReceiver)) {
+            var communicator = Fake<ICommunicator>((m, a) =>
+            {
+                if (m.Name == nameof(ICommunicator.SetL2CapReceiver))
+                {
                     _receiver = (IL2CapReceiver)a[0];
                 }
-                else if (m.Name.StartsWith(nameof(ICommunicator.SendData))) {
+                else if (m.Name.StartsWith(nameof(ICommunicator.SendData)))
+                {
                     Transmit((byte[])a[1], (IL2CapEvent)a[2]);
                     return m.Name == nameof(ICommunicator.SendDataAsync) ? Task.CompletedTask : null;
                 }
                 return null;
             });
             var smp = Fake<ISmpController>((m, a) => m.Name == "get_KeySize" ? (object)16 : null);
-            _connection = Fake<IConnectionEx>((m, a) => {
-                switch (m.Name) {
+            _connection = Fake<IConnectionEx>((m, a) =>
+            {
+                switch (m.Name)
+                {
                     case "get_ConnectionHandle": return Handle;
                     case "get_PeerAddress": return Address.Parse("C0:11:22:33:44:55", AddressType.Public);
                     case "get_State": return ConnectionState.Connected;
@@ -84,15 +92,18 @@ namespace Syvonor.CPD.Tests {
             _att.ActivateAttInput(Handle);
         }
 
-        public void Dispose() {
+        public void Dispose()
+        {
             _att.Dispose();
             _server.Dispose();
         }
 
         [Fact]
-        public async Task DiscoveryEndsWhenTheErrorResponseToItsRequestSaysAttributeNotFound() {
+        public async Task DiscoveryEndsWhenTheErrorResponseToItsRequestSaysAttributeNotFound()
+        {
             // Read By Group Type: one service from handle 1, then Attribute Not Found naming the request opcode 0x10.
-            _peer = (cid, req) => new[] {
+            _peer = (cid, req) => new[]
+            {
                 req[1] == 1 ? new byte[] { 0x11, 6, 0x01, 0x00, 0x05, 0x00, 0x0F, 0x18 } : new byte[] { 0x01, 0x10, req[1], req[2], 0x0A }
             };
 
@@ -103,7 +114,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task AnErrorResponseToARequestThrowsItsException() {
+        public async Task AnErrorResponseToARequestThrowsItsException()
+        {
             _peer = (cid, req) => new[] { new byte[] { 0x01, 0x0A, req[1], req[2], 0x02 } };
 
             var ex = await Assert.ThrowsAsync<AttReadNotPermittedException>(() => _attController.ReadRequestAsync(new AttributeHandle(3), CancellationToken.None));
@@ -111,7 +123,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task AResponseSplitOverSeveralAclPacketsIsReassembled() {
+        public async Task AResponseSplitOverSeveralAclPacketsIsReassembled()
+        {
             var value = Enumerable.Range(1, 20).Select(i => (byte)i).ToArray();
             _aclSize = 10;
             _peer = (cid, req) => new[] { new byte[] { 0x0B }.Concat(value).ToArray() };
@@ -122,11 +135,13 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task ACreditBasedChannelSendsOneFramePerCreditAndReportsFramesBeyondItsCredits() {
+        public async Task ACreditBasedChannelSendsOneFramePerCreditAndReportsFramesBeyondItsCredits()
+        {
             var signalling = new L2CapSignalling(_l2Cap, Fake<IControllerFactory>((m, a) => null), Fake<IHciLayer>((m, a) => null),
                                                  new L2CapSignallingResponseQueue(), _dispatcher, new NibelungOptionsBuilder().Build());
             signalling.Start();
-            var controller = new L2CapSignallingController(_connection, _l2Cap, signalling, _dispatcher) {
+            var controller = new L2CapSignallingController(_connection, _l2Cap, signalling, _dispatcher)
+            {
                 Settings = new ConnectionOrientedChannelSettings(false, 1, 23, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3))
             };
             // LE Credit Based Connection Response: destination CID 0x0041, MTU 100, MPS 23, 1 credit, success.
@@ -156,10 +171,13 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task TheLocalGattServerAnswersAPeersDiscoveryAndRead() {
+        public async Task TheLocalGattServerAnswersAPeersDiscoveryAndRead()
+        {
             // The application side of the server gives each attribute its stored value.
-            _server.StartServer(Fake<IAttributeAccess>((m, a) => {
-                if (m.Name == nameof(IAttributeAccess.ReadCharacteristic) || m.Name == nameof(IAttributeAccess.ReadDescriptor)) {
+            _server.StartServer(Fake<IAttributeAccess>((m, a) =>
+            {
+                if (m.Name == nameof(IAttributeAccess.ReadCharacteristic) || m.Name == nameof(IAttributeAccess.ReadDescriptor))
+                {
                     a[2] = (a[1] as ICharacteristic)?.GetValue() ?? ((IDescriptor)a[1]).GetValue();
                 }
                 return null;
@@ -186,7 +204,8 @@ namespace Syvonor.CPD.Tests {
             Assert.Equal(new byte[] { 0x01, 0x0A, 0x00, 0xF0, 0x01 }, Next(4));
         }
 
-        private byte[] Next(ushort cid) {
+        private byte[] Next(ushort cid)
+        {
             Assert.True(_sent.TryTake(out var sent, 3000), "nothing sent");
             Assert.Equal(cid, sent.Cid);
             return sent.Pdu;
@@ -196,16 +215,20 @@ namespace Syvonor.CPD.Tests {
         /// An L2CAP packet from the host (basic header first) is recorded and counts as sent; the
         /// peer's answers arrive shortly after, in order.
         /// </summary>
-        private void Transmit(byte[] packet, IL2CapEvent sentEvent) {
+        private void Transmit(byte[] packet, IL2CapEvent sentEvent)
+        {
             var cid = BitConverter.ToUInt16(packet, 2);
             var pdu = packet.Skip(4).ToArray();
             sentEvent?.Set();
             var answers = _peer(cid, pdu);
             _sent.Add((cid, pdu));
-            if (answers.Length > 0) {
-                Task.Run(async () => {
+            if (answers.Length > 0)
+            {
+                Task.Run(async () =>
+                {
                     await Task.Delay(50);
-                    foreach (var answer in answers) {
+                    foreach (var answer in answers)
+                    {
                         await Receive(cid, answer);
                     }
                 });
@@ -215,9 +238,11 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Sends an L2CAP packet from the peer in ACL packets of at most _aclSize bytes.
         /// </summary>
-        private async Task Receive(ushort cid, byte[] pdu) {
+        private async Task Receive(ushort cid, byte[] pdu)
+        {
             var packet = BitConverter.GetBytes((ushort)pdu.Length).Concat(BitConverter.GetBytes(cid)).Concat(pdu).ToArray();
-            for (int offset = 0; offset < packet.Length; offset += _aclSize) {
+            for (int offset = 0; offset < packet.Length; offset += _aclSize)
+            {
                 await _receiver.DispatchL2CAPDataAsync(Handle, Interlocked.Increment(ref _sequence),
                                                        offset == 0 ? AclPacketBoundaryFlags.FirstAutomaticallyPacket : AclPacketBoundaryFlags.ContinuingFragment,
                                                        packet.Skip(offset).Take(_aclSize).ToArray(), CancellationToken.None);
@@ -230,28 +255,34 @@ namespace Syvonor.CPD.Tests {
         /// </summary>
         private static T Fake<T>(Func<MethodInfo, object[], object> body) => (T)new FakeProxy(typeof(T), body).GetTransparentProxy();
 
-        private sealed class FakeProxy : RealProxy {
+        private sealed class FakeProxy : RealProxy
+        {
             private readonly Func<MethodInfo, object[], object> _body;
 
-            public FakeProxy(Type type, Func<MethodInfo, object[], object> body) : base(type) {
+            public FakeProxy(Type type, Func<MethodInfo, object[], object> body) : base(type)
+            {
                 _body = body;
             }
 
-            public override IMessage Invoke(IMessage msg) {
+            public override IMessage Invoke(IMessage msg)
+            {
                 var call = (IMethodCallMessage)msg;
                 var method = (MethodInfo)call.MethodBase;
                 var args = call.Args;
                 var result = _body(method, args) ?? Default(method.ReturnType);
                 var parameters = method.GetParameters();
-                for (int i = 0; i < args.Length; i++) {
-                    if (parameters[i].ParameterType.IsByRef) {
+                for (int i = 0; i < args.Length; i++)
+                {
+                    if (parameters[i].ParameterType.IsByRef)
+                    {
                         args[i] = args[i] ?? Default(parameters[i].ParameterType.GetElementType());
                     }
                 }
                 return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
             }
 
-            private static object Default(Type type) {
+            private static object Default(Type type)
+            {
                 return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
             }
         }

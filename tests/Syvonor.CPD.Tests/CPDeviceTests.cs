@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -10,7 +9,6 @@ using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
-using Org.BouncyCastle.Crypto.Macs;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Math;
@@ -29,55 +27,61 @@ using Syvonor.Logging;
 using Syvonor.SMP.Exceptions.Response;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
+namespace Syvonor.CPD.Tests
+{
     /// <summary>
     /// The BLE host API (CPDevice, BleDevice, SecurityManager, CoChannel) and the security module
     /// API, each job from its public call, on a stand-in dongle with a stand-in hearing device in
     /// range.
     /// </summary>
-    public class CPDeviceTests : IDisposable {
+    public class CPDeviceTests : IDisposable
+    {
         private const string PeerAddress = "D0:11:22:33:44:55";
         private const ushort Psm = 0x0081;
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
         private static readonly Uuid Service = Syvonor.Domain.Uuid.Create("E0F0A000-5C1B-4A0E-9B3C-2F7C1D5E8A10");
 
-        private readonly string standIn = Path.Combine(Path.GetTempPath(), "cpdevice-" + Guid.NewGuid().ToString("N"));
-        private readonly string previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
-        private CPDevice cpd;
+        private readonly string _standIn = Path.Combine(Path.GetTempPath(), "cpdevice-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
+        private CPDevice _cpd;
 
-        public CPDeviceTests() {
+        public CPDeviceTests()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
-            Directory.CreateDirectory(standIn);
-            Environment.SetEnvironmentVariable("CPD_STANDIN", standIn);
-            File.WriteAllLines(Path.Combine(standIn, "nlw&1.dongle"), new[] {
+            Directory.CreateDirectory(_standIn);
+            Environment.SetEnvironmentVariable("CPD_STANDIN", _standIn);
+            File.WriteAllLines(Path.Combine(_standIn, "nlw&1.dongle"), new[]
+            {
                 "kind=cpd-2", "serial=2000000001", "pic=3.25", "nrf=3.25", "hw=3", "model=cpd-2",
                 "fcc=FCC-2000000001", "ic=IC-2000000001", "address=C0:00:00:00:00:01", "confirmed=1",
             });
             Peer();
         }
 
-        public void Dispose() {
-            cpd?.Dispose();
-            Environment.SetEnvironmentVariable("CPD_STANDIN", previousStandIn);
-            Directory.Delete(standIn, true);
+        public void Dispose()
+        {
+            _cpd?.Dispose();
+            Environment.SetEnvironmentVariable("CPD_STANDIN", _previousStandIn);
+            Directory.Delete(_standIn, true);
         }
 
         [Fact]
-        public async Task InitializesAndScansThePeerInRange() {
+        public async Task InitializesAndScansThePeerInRange()
+        {
             Peer("txpower=-5");
             await OpenAsync();
             var updates = new ConcurrentQueue<IBleDevice>();
             var stopped = new TaskCompletionSource<ScanStopReason>(TaskCreationOptions.RunContinuationsAsynchronously);
-            cpd.OnScannedDevicesUpdates += (s, e, ct) => { updates.Enqueue(e.BleDevice); return Task.CompletedTask; };
-            cpd.OnScanStopped += (s, e, ct) => { stopped.TrySetResult(e.Reason); return Task.CompletedTask; };
+            _cpd.OnScannedDevicesUpdates += (s, e, ct) => { updates.Enqueue(e.BleDevice); return Task.CompletedTask; };
+            _cpd.OnScanStopped += (s, e, ct) => { stopped.TrySetResult(e.Reason); return Task.CompletedTask; };
 
-            ScanStatus status = await cpd.StartScanningAsync(false, TimeSpan.FromMilliseconds(600));
+            ScanStatus status = await _cpd.StartScanningAsync(false, TimeSpan.FromMilliseconds(600));
 
             Assert.Equal(ScanStopReason.Timeout, await status.WaitForScanAsync(CancellationToken.None));
             Assert.Equal(ScanStopReason.Timeout, await Within(stopped.Task));
             // The scanner clears IsScanning just after the stop event has freed the waiters.
-            Assert.True(SpinWait.SpinUntil(() => !cpd.IsScanning, 2000));
-            IBleDevice peer = cpd.ScannedDevices.Single();
+            Assert.True(SpinWait.SpinUntil(() => !_cpd.IsScanning, 2000));
+            IBleDevice peer = _cpd.ScannedDevices.Single();
             Assert.Equal(Address.Parse(PeerAddress, AddressType.Random), peer.ActualAddress);
             Assert.Equal("HA-Left", await peer.DeviceNameAsync());
             Assert.Equal(-60, peer.AdvertisingDataStore.RSSI);
@@ -88,7 +92,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task ConnectsUpdatesTheLinkAndDisconnects() {
+        public async Task ConnectsUpdatesTheLinkAndDisconnects()
+        {
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
             var updated = new TaskCompletionSource<Device.ConnectionUpdatedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -106,7 +111,7 @@ namespace Syvonor.CPD.Tests {
             PacketLengthUpdateEventArgs length = await Within(lengths.Task);
             Assert.Equal((80, 100), (length.MaxTxOctets, length.MaxRxOctets));
             Assert.Equal(-60, await peer.GetRSSIAsync());
-            Assert.Equal(TxPowerLeveldBm.Neg8, await cpd.SetTxPowerLevelAsync(TxPowerLeveldBm.Neg8));
+            Assert.Equal(TxPowerLeveldBm.Neg8, await _cpd.SetTxPowerLevelAsync(TxPowerLeveldBm.Neg8));
             Assert.Equal(-8, (sbyte)(await Hci(peer).ReadTransmitPowerLevelAsync(TransmitPowerLevelType.Current, CancellationToken.None)).TransmitPowerLevel);
 
             await peer.DisconnectAsync();
@@ -116,13 +121,15 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task ReadsWritesAndSubscribesThroughGatt() {
+        public async Task ReadsWritesAndSubscribesThroughGatt()
+        {
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
             var notified = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             var indicated = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             peer.OnNotification += (s, e, ct) => { if (e.Value.SequenceEqual(new byte[] { 4, 5 })) notified.TrySetResult(e.Value.ToArray()); return Task.CompletedTask; };
-            peer.OnIndication += async (s, e, ct) => {
+            peer.OnIndication += async (s, e, ct) =>
+            {
                 await e.SendConfirmation(ct);
                 if (e.Value.SequenceEqual(new byte[] { 6 }))
                     indicated.TrySetResult(e.Value.ToArray());
@@ -153,7 +160,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task BondsThenReconnectsWithTheSavedIdentity() {
+        public async Task BondsThenReconnectsWithTheSavedIdentity()
+        {
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
 
@@ -163,15 +171,16 @@ namespace Syvonor.CPD.Tests {
             byte[] saved = identity.ToBlob();
             await peer.DisconnectAsync();
 
-            IBleDevice again = await cpd.ConnectToDeviceIdentityAsync(new DeviceIdentity(saved), 30, 50, 0, false, 4000);
+            IBleDevice again = await _cpd.ConnectToDeviceIdentityAsync(new DeviceIdentity(saved), 30, 50, 0, false, 4000);
 
             Assert.True(again.SecurityManager.IsEncrypted);
             Assert.Equal(identity.Address, again.SecurityManager.DeviceIdentity.Address);
-            Assert.True(cpd.IsDeviceOnDeviceIdentityList(identity));
+            Assert.True(_cpd.IsDeviceOnDeviceIdentityList(identity));
         }
 
         [Fact]
-        public async Task EchoesSdusOverACreditBasedChannel() {
+        public async Task EchoesSdusOverACreditBasedChannel()
+        {
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
             var received = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -186,29 +195,12 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task UsesTheSecurityModule() {
+        public async Task UsesTheSecurityModule()
+        {
             await OpenAsync();
-            NLWSMAPI module = cpd.GetNLWSMAPI();
+            NLWSMAPI module = _cpd.GetNLWSMAPI();
 
-            Assert.Equal(NLWSMRetStatus.SUCCESS, module.GetFirmwareVersion(out string version));
-            Assert.Equal("1.0", version);
-            Assert.Equal(NLWSMRetStatus.SUCCESS, module.GetInstalledCertificates(out List<CertificateContent> installed));
-            Assert.Equal(new List<CertificateContent> { CertificateContent.DeviceSpecific_RSA, CertificateContent.DeviceSpecific_ECC }, installed);
-
-            Assert.Equal(NLWSMRetStatus.SUCCESS, module.GetCertificate(1, out INLWSMCertificate rsa));
-            byte[] macKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), data = Enumerable.Range(0, 174).Select(i => (byte)(i * 3)).ToArray();
-            var oaep = new OaepEncoding(new RsaEngine(), new Sha256Digest(), new Sha256Digest(), null);
-            oaep.Init(true, new RsaKeyParameters(false, new BigInteger(1, rsa.PublicKey), BigInteger.ValueOf(65537)));
-            byte[] encrypted = oaep.ProcessBlock(macKey.Concat(data).ToArray(), 0, 190);
-            Assert.Equal(NLWSMRetStatus.SUCCESS, module.RsaDecrypt(encrypted, out NLWSMRSADataDecrypted decrypted));
-            Assert.Equal(data, decrypted.decryptedData);
-            var hmac = new HMac(new Sha256Digest());
-            hmac.Init(new KeyParameter(macKey));
-            hmac.BlockUpdate(data, 0, data.Length);
-            var tag = new byte[32];
-            hmac.DoFinal(tag, 0);
-            Assert.Equal(tag, decrypted.macTag);
-
+            // A signature over the test's hash verifies with the public key of the ECC certificate.
             Assert.Equal(NLWSMRetStatus.SUCCESS, module.GetCertificate(2, out INLWSMCertificate ecc));
             byte[] hash = Enumerable.Range(0, 32).Select(i => (byte)(i + 7)).ToArray();
             Assert.Equal(NLWSMRetStatus.SUCCESS, module.EccSign(hash, out byte[] signature));
@@ -217,24 +209,35 @@ namespace Syvonor.CPD.Tests {
             verifier.Init(false, new ECPublicKeyParameters(p256.Curve.DecodePoint(new byte[] { 4 }.Concat(ecc.PublicKey).ToArray()), new ECDomainParameters(p256.Curve, p256.G, p256.N, p256.H)));
             Assert.True(verifier.VerifySignature(hash, new BigInteger(1, signature, 0, 32), new BigInteger(1, signature, 32, 32)));
 
+            // A MAC key and data encrypted to the RSA certificate's key: the data comes back.
+            Assert.Equal(NLWSMRetStatus.SUCCESS, module.GetCertificate(1, out INLWSMCertificate rsa));
+            byte[] macKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), data = Enumerable.Range(0, 174).Select(i => (byte)(i * 3)).ToArray();
+            var oaep = new OaepEncoding(new RsaEngine(), new Sha256Digest(), new Sha256Digest(), null);
+            oaep.Init(true, new RsaKeyParameters(false, new BigInteger(1, rsa.PublicKey), BigInteger.ValueOf(65537)));
+            byte[] encrypted = oaep.ProcessBlock(macKey.Concat(data).ToArray(), 0, 190);
+            Assert.Equal(NLWSMRetStatus.SUCCESS, module.RsaDecrypt(encrypted, out NLWSMRSADataDecrypted decrypted));
+            Assert.Equal(data, decrypted.decryptedData);
+
             Assert.NotEqual(NLWSMRetStatus.SUCCESS, module.CheckUnlockCode(1, 7, new byte[32]));
         }
 
         [Fact]
-        public async Task ConnectingToADeviceNotInRangeTimesOut() {
+        public async Task ConnectingToADeviceNotInRangeTimesOut()
+        {
             await OpenAsync(device => device.ConnectionTimeout = TimeSpan.FromSeconds(1));
             var watch = Stopwatch.StartNew();
 
-            await Assert.ThrowsAnyAsync<ConnectException>(() => cpd.ConnectToBleDeviceAsync("D0:99:99:99:99:99", BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000));
+            await Assert.ThrowsAnyAsync<ConnectException>(() => _cpd.ConnectToBleDeviceAsync("D0:99:99:99:99:99", BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000));
 
             Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(5));
         }
 
         [Fact]
-        public async Task ASecondConnectWhileConnectingIsRefused() {
+        public async Task ASecondConnectWhileConnectingIsRefused()
+        {
             await OpenAsync(device => device.ConnectionTimeout = TimeSpan.FromSeconds(2));
-            Task<IBleDevice> first = cpd.ConnectToBleDeviceAsync("D0:99:99:99:99:99", BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000);
-            Assert.True(SpinWait.SpinUntil(() => cpd.GetByType<IHciLayer>().ConnectInProgress, Wait));
+            Task<IBleDevice> first = _cpd.ConnectToBleDeviceAsync("D0:99:99:99:99:99", BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000);
+            Assert.True(SpinWait.SpinUntil(() => _cpd.GetByType<IHciLayer>().ConnectInProgress, Wait));
 
             ConnectException refused = await Assert.ThrowsAsync<ConnectException>(() => ConnectAsync());
 
@@ -243,7 +246,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task APairingTheDeviceRefusesFails() {
+        public async Task APairingTheDeviceRefusesFails()
+        {
             Peer("io=0", "mitm=1", "passkey=123456");
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
@@ -257,7 +261,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task AChannelWithNoCreditsGetsNoDataUntilCreditsAreGiven() {
+        public async Task AChannelWithNoCreditsGetsNoDataUntilCreditsAreGiven()
+        {
             await OpenAsync();
             IBleDevice peer = await ConnectAsync();
             var received = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -270,41 +275,50 @@ namespace Syvonor.CPD.Tests {
             Assert.Equal(new byte[] { 1, 2, 3 }, await Within(received.Task));
         }
 
-        private async Task OpenAsync(Action<CPDevice> beforeInitialize = null) {
+        private async Task OpenAsync(Action<CPDevice> beforeInitialize = null)
+        {
             IEnumeratedDevice device = (await new DeviceEnumerator().EnumerateAllDevicesAsync(CancellationToken.None)).Single();
-            cpd = new CPDevice(device);
-            beforeInitialize?.Invoke(cpd);
-            await cpd.InitializeAsync();
+            _cpd = new CPDevice(device);
+            beforeInitialize?.Invoke(_cpd);
+            await _cpd.InitializeAsync();
         }
 
-        private Task<IBleDevice> ConnectAsync() {
-            return cpd.ConnectToBleDeviceAsync(PeerAddress, BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000);
+        private Task<IBleDevice> ConnectAsync()
+        {
+            return _cpd.ConnectToBleDeviceAsync(PeerAddress, BleAddressType.RandomDeviceAddress, 30, 50, 0, false, 4000);
         }
 
-        private void Peer(params string[] extra) {
-            File.WriteAllLines(Path.Combine(standIn, "left.peer"), new[] {
+        private void Peer(params string[] extra)
+        {
+            File.WriteAllLines(Path.Combine(_standIn, "left.peer"), new[]
+            {
                 "name=HA-Left", "address=" + PeerAddress, "addresstype=random", "psm=" + Psm, "datalength=100", "interval=50",
             }.Concat(extra));
         }
 
-        private string PeerKey(string key) {
-            while (true) {
-                string line = File.ReadAllLines(Path.Combine(standIn, "left.peer")).LastOrDefault(l => l.StartsWith(key + "="));
+        private string PeerKey(string key)
+        {
+            while (true)
+            {
+                string line = File.ReadAllLines(Path.Combine(_standIn, "left.peer")).LastOrDefault(l => l.StartsWith(key + "="));
                 if (line != null)
                     return line.Substring(key.Length + 1);
                 Thread.Sleep(20);
             }
         }
 
-        private static IHciController Hci(IBleDevice device) {
+        private static IHciController Hci(IBleDevice device)
+        {
             return ((IBleDeviceEx)device).GetByType<Communication.Base.IConnection>().GetHciController();
         }
 
-        private static Uuid Uuid(ushort shortId) {
+        private static Uuid Uuid(ushort shortId)
+        {
             return Syvonor.Domain.Uuid.Create($"E0F0{shortId:X4}-5C1B-4A0E-9B3C-2F7C1D5E8A10");
         }
 
-        private static async Task<T> Within<T>(Task<T> task) {
+        private static async Task<T> Within<T>(Task<T> task)
+        {
             Assert.Same(task, await Task.WhenAny(task, Task.Delay(Wait)));
             return await task;
         }

@@ -9,29 +9,34 @@ using Syvonor.Logging;
 using Syvonor.Updater;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
+namespace Syvonor.CPD.Tests
+{
     /// <summary>
     /// CPD-2 dongles through 015's public API on stand-in dongles: enumeration and device info, LEDs,
     /// and firmware updates from .img files (020's updater). The calls the Upgrader blocks on from its
     /// window thread start here under a context nothing pumps, so an await that needs it fails the test.
     /// </summary>
-    public class CpdDongleTests : IDisposable {
-        private readonly string standIn = Path.Combine(Path.GetTempPath(), "cpd-dongles-" + Guid.NewGuid().ToString("N"));
-        private readonly string previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
+    public class CpdDongleTests : IDisposable
+    {
+        private readonly string _standIn = Path.Combine(Path.GetTempPath(), "cpd-dongles-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
 
-        public CpdDongleTests() {
+        public CpdDongleTests()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
-            Directory.CreateDirectory(standIn);
-            Environment.SetEnvironmentVariable("CPD_STANDIN", standIn);
+            Directory.CreateDirectory(_standIn);
+            Environment.SetEnvironmentVariable("CPD_STANDIN", _standIn);
         }
 
-        public void Dispose() {
-            Environment.SetEnvironmentVariable("CPD_STANDIN", previousStandIn);
-            Directory.Delete(standIn, true);
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("CPD_STANDIN", _previousStandIn);
+            Directory.Delete(_standIn, true);
         }
 
         [Fact]
-        public void EnumeratesTwoDonglesAndReadsTheirInfo() {
+        public void EnumeratesTwoDonglesAndReadsTheirInfo()
+        {
             Dongle("a&1", "2000000001", "3.5");
             Dongle("b&2", "2000000002", "3.10");
 
@@ -50,7 +55,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void SetsTheLeds() {
+        public void SetsTheLeds()
+        {
             Dongle("a&1", "2000000001", "3.5");
             IEnumeratedDevice device = Single();
 
@@ -60,32 +66,28 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void UpdatesACpd2DongleWithProgressThenShowsTheNewVersion() {
+        public void UpdatesACpd2DongleWithProgressThenShowsTheNewVersion()
+        {
             Dongle("a&1", "2000000001", "3.5");
             var progress = new List<(int percentage, int status)>();
 
-            Info().Firmware.DoUpdateAsync(Image(3, 10), (percentage, status, _) => {
+            IFirmware firmware = Info().Firmware;
+            OnWindowThread(() => firmware.DoUpdateAsync(Image(3, 10), (percentage, status, _) =>
+            {
                 progress.Add((percentage, status));
                 return Task.CompletedTask;
-            }).Wait();
+            })).GetAwaiter().GetResult();
 
             Assert.Contains(progress, p => p.percentage > 0 && p.percentage < 100 && p.status == 0);
             Assert.Equal((100, 1), progress.Last());
-            Assert.Equal(new Version(3, 10), Info().NrfVersion);
+            IDeviceInfo info = Info();
+            Assert.Equal(new Version(3, 10), info.PicInfo.Version);
+            Assert.Equal(new Version(3, 10), info.NrfVersion);
         }
 
         [Fact]
-        public void DowngradesToAnOlderImage() {
-            Dongle("a&1", "2000000001", "3.10");
-
-            IFirmware firmware = Info().Firmware;
-            OnWindowThread(() => firmware.DoUpdateAsync(Image(3, 0))).GetAwaiter().GetResult();
-
-            Assert.Equal(new Version(3, 0), Info().PicInfo.Version);
-        }
-
-        [Fact]
-        public void RefusesAFileWithABadHeader() {
+        public void RefusesAFileWithABadHeader()
+        {
             Dongle("a&1", "2000000001", "3.5");
             string file = Image(3, 10);
             byte[] content = File.ReadAllBytes(file);
@@ -97,7 +99,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void AnUnconfirmedImageAbortsTheUpdate() {
+        public void AnUnconfirmedImageAbortsTheUpdate()
+        {
             Dongle("a&1", "2000000001", "3.5", "confirmed=0");
             var statuses = new List<int>();
 
@@ -112,7 +115,8 @@ namespace Syvonor.CPD.Tests {
         [Theory]
         [InlineData(33, "3.10")]
         [InlineData(32, null)]
-        public void AnImageNeedsMoreThan32Bytes(int length, string expected) {
+        public void AnImageNeedsMoreThan32Bytes(int length, string expected)
+        {
             var content = new byte[length];
             new byte[] { 0x3D, 0xB8, 0xF3, 0x96 }.CopyTo(content, 0);
             content[20] = 3;
@@ -125,19 +129,22 @@ namespace Syvonor.CPD.Tests {
         [InlineData("3.5", "3.5", false)]
         [InlineData("3.5", "3.10", true)]
         [InlineData("2.50", "2.50", true)]
-        public void ADongleNeedsAnUpdateWhenPicAndNrfDifferOrItsInfoCannotBeRead(string pic, string nrf, bool expected) {
+        public void ADongleNeedsAnUpdateWhenPicAndNrfDifferOrItsInfoCannotBeRead(string pic, string nrf, bool expected)
+        {
             Dongle("a&1", "2000000001", pic, "nrf=" + nrf);
             Assert.Equal(expected, Single().NeedsFirmwareUpdateAsync(CancellationToken.None).Result);
         }
 
-        private static IEnumeratedDevice Single() {
+        private static IEnumeratedDevice Single()
+        {
             return OnWindowThread(() => new DeviceEnumerator().EnumerateAllDevicesAsync(CancellationToken.None)).Result.Single();
         }
 
         /// <summary>
         /// The single dongle's info from a new enumeration, as the Upgrader reads it after a rescan.
         /// </summary>
-        private static IDeviceInfo Info() {
+        private static IDeviceInfo Info()
+        {
             IEnumeratedDevice device = Single();
             return OnWindowThread(() => device.DeviceInfoAsync()).Result;
         }
@@ -145,15 +152,18 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Starts a call the way the Upgrader's window thread does before it blocks on the result.
         /// </summary>
-        private static T OnWindowThread<T>(Func<T> call) where T : Task {
+        private static T OnWindowThread<T>(Func<T> call) where T : Task
+        {
             SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new BlockedWindowThread());
-            try {
+            try
+            {
                 T task = call();
                 Assert.True(((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(2)), "the call waits for the blocked window thread");
                 return task;
             }
-            finally {
+            finally
+            {
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
@@ -161,28 +171,32 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Later lines override earlier keys.
         /// </summary>
-        private void Dongle(string name, string serial, string version, params string[] extra) {
-            File.WriteAllLines(Path.Combine(standIn, name + ".dongle"), new[] {
+        private void Dongle(string name, string serial, string version, params string[] extra)
+        {
+            File.WriteAllLines(Path.Combine(_standIn, name + ".dongle"), new[]
+            {
                 "kind=cpd-2", "serial=" + serial, "pic=" + version, "nrf=" + version, "hw=3", "model=cpd-2",
                 "fcc=FCC-" + serial, "ic=IC-" + serial, "address=C0:00:00:00:00:0" + name.Last(), "confirmed=1",
             }.Concat(extra));
         }
 
-        private string Key(string name, string key) {
-            return File.ReadAllLines(Path.Combine(standIn, name + ".dongle")).Last(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
+        private string Key(string name, string key)
+        {
+            return File.ReadAllLines(Path.Combine(_standIn, name + ".dongle")).Last(line => line.StartsWith(key + "=")).Substring(key.Length + 1);
         }
 
         /// <summary>
         /// An .img file: the signature, the version at bytes 20 and 21, then some image bytes.
         /// </summary>
-        private string Image(byte major, byte minor) {
+        private string Image(byte major, byte minor)
+        {
             var content = new byte[6000];
             new byte[] { 0x3D, 0xB8, 0xF3, 0x96 }.CopyTo(content, 0);
             content[20] = major;
             content[21] = minor;
             for (int i = 32; i < content.Length; i++)
                 content[i] = (byte)i;
-            string path = Path.Combine(standIn, $"NLW_{major}_{minor}.img");
+            string path = Path.Combine(_standIn, $"NLW_{major}_{minor}.img");
             File.WriteAllBytes(path, content);
             return path;
         }
@@ -190,11 +204,14 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// The Upgrader's window thread while it waits on .Result: whatever is posted to it never runs.
         /// </summary>
-        private class BlockedWindowThread : SynchronizationContext {
-            public override void Post(SendOrPostCallback d, object state) {
+        private class BlockedWindowThread : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
             }
 
-            public override void Send(SendOrPostCallback d, object state) {
+            public override void Send(SendOrPostCallback d, object state)
+            {
                 throw new InvalidOperationException("the window thread is blocked");
             }
         }

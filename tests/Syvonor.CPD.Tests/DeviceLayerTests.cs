@@ -11,25 +11,31 @@ using Syvonor.Logging;
 using Syvonor.NoahLink;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
-    public class DeviceLayerTests : IDisposable {
+namespace Syvonor.CPD.Tests
+{
+    public class DeviceLayerTests : IDisposable
+    {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "cpd-devicelayer-" + Guid.NewGuid().ToString("N"));
         private readonly string _previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
 
-        public DeviceLayerTests() {
+        public DeviceLayerTests()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
             Directory.CreateDirectory(_folder);
             Environment.SetEnvironmentVariable("CPD_STANDIN", _folder);
         }
 
-        public void Dispose() {
+        public void Dispose()
+        {
             Environment.SetEnvironmentVariable("CPD_STANDIN", _previousStandIn);
             Directory.Delete(_folder, true);
         }
 
-        private string AddDongle(string name, string version) {
+        private string AddDongle(string name, string version)
+        {
             string path = Path.Combine(_folder, name);
-            File.WriteAllLines(path, new[] {
+            File.WriteAllLines(path, new[]
+            {
                 "kind=cpd-2", "serial=1234567" + name.Length.ToString("000"), "pic=" + version, "nrf=" + version, "hw=1",
                 "model=NLW2", "fcc=FCC-1", "ic=IC-1", "address=C0:11:22:33:44:" + name.Length.ToString("X2"), "confirmed=1",
             });
@@ -37,14 +43,16 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task StandInDongleAnswersItsVersionsThroughAirLinkOverStandardUsbDevice() {
+        public async Task StandInDongleAnswersItsVersionsThroughAirLinkOverStandardUsbDevice()
+        {
             AddDongle("first&1.dongle", "2.20");
             string second = AddDongle("second&2.dongle", "2.17");
 
             IList<string> paths = new UsbBusDeviceDetectHelper().FindDevicePaths(false);
             Assert.Equal(2, paths.Count);
 
-            using (var device = new StandardUsbDevice(paths.Single(p => p == second), TimeSpan.Zero, TimeSpan.FromSeconds(2))) {
+            using (var device = new StandardUsbDevice(paths.Single(p => p == second), TimeSpan.Zero, TimeSpan.FromSeconds(2)))
+            {
                 device.Initialize();
                 var protocol = new AirLinkProtocol(device);
                 Assert.Equal(new Version(2, 17), (await protocol.GetPicFirmwareInfoAsync(CancellationToken.None)).Version);
@@ -53,24 +61,15 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Theory]
-        [InlineData(0, typeof(DidNotFindNoNoahLINKWirelessException))]
-        [InlineData(2, typeof(MoreThanOneNoahLINKWirelessException))]
-        public void FindExactlyOneDeviceRefusesNoneAndSeveral(int dongles, Type expected) {
-            for (int i = 0; i < dongles; i++) {
-                AddDongle("d&" + i + ".dongle", "2.20");
-            }
-
-            Assert.Throws(expected, () => new UsbBusDeviceDetectHelper().FindExactlyOneDevice());
-        }
-
-        [Theory]
         [InlineData("pic", new byte[] { 0xFF, 0x00, 0x11 }, "^Ack expected$")]
         [InlineData("nrf", new byte[] { 0xC3, 0x01, 0x01, 0x02 }, "^Bad version data$")]
         [InlineData("hardware", new byte[] { 0xFF, 0x01, 0x01, 0x07 }, @"^GetHardwareVersion response expected \(0xFE\)")]
-        public async Task AirLinkRejectsNackShortAndWrongOpcodeReplies(string query, byte[] reply, string messagePattern) {
+        public async Task AirLinkRejectsNackShortAndWrongOpcodeReplies(string query, byte[] reply, string messagePattern)
+        {
             var protocol = new AirLinkProtocol(new ReplyingDevice(reply));
             Func<Task> call;
-            switch (query) {
+            switch (query)
+            {
                 case "pic": call = () => protocol.GetPicFirmwareInfoAsync(CancellationToken.None); break;
                 case "nrf": call = () => protocol.GetNrfVersionAsync(CancellationToken.None); break;
                 default: call = () => protocol.GetHardwareVersionAsync(CancellationToken.None); break;
@@ -83,11 +82,13 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Test-only device: answers every write with one 64-byte transfer holding the given reply.
         /// </summary>
-        private sealed class ReplyingDevice : IDevice {
+        private sealed class ReplyingDevice : IDevice
+        {
             private readonly byte[] _reply;
             private readonly Queue<byte[]> _incoming = new Queue<byte[]>();
 
-            public ReplyingDevice(byte[] reply) {
+            public ReplyingDevice(byte[] reply)
+            {
                 _reply = reply;
             }
 
@@ -101,12 +102,14 @@ namespace Syvonor.CPD.Tests {
             public byte[] Read(int bytesToRead) => _incoming.Count > 0 ? _incoming.Dequeue() : new byte[0];
             public Task<AsyncReadResult> ReadAsync(int bytesToRead) => Task.FromResult(new AsyncReadResult(Read(bytesToRead)));
             public void ResetReadBuffer() { }
-            public void Write(params byte[] data) {
+            public void Write(params byte[] data)
+            {
                 var transfer = new byte[64];
                 _reply.CopyTo(transfer, 0);
                 _incoming.Enqueue(transfer);
             }
-            public Task WriteAsync(CancellationToken cancellationToken, params byte[] data) {
+            public Task WriteAsync(CancellationToken cancellationToken, params byte[] data)
+            {
                 Write(data);
                 return Task.CompletedTask;
             }

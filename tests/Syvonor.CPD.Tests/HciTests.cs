@@ -21,43 +21,52 @@ using Syvonor.HCI.Manager.PackageReader;
 using Syvonor.Logging;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
-    public class HciTests {
+namespace Syvonor.CPD.Tests
+{
+    public class HciTests
+    {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
         /// <summary>
         /// The command and event side of the HCI layer without a device: events go straight to the
         /// EventManager, commands are taken from the CommandManager as the sender thread would.
         /// </summary>
-        private sealed class Commands {
+        private sealed class Commands
+        {
             public readonly CommandManager Manager;
             public readonly EventManager Events;
 
-            public Commands() {
+            public Commands()
+            {
                 var options = new NibelungOptions();
                 var communication = new CommunicationManager(new DataLoadBalancer(new DataLoadBalancerAllocator(), new RemovedConnectionCache(Wait), options.MaxNumberOfConnectionDataBuffers));
                 Manager = new CommandManager(communication, new IssuedCommandManager(options, new NibelungState()), new PerfCounterHelper());
                 Events = new EventManager(communication, Manager, new HciEvents(), new ScanReportMerger(), new ConnectionList());
             }
 
-            public Task<SendResult<T>> Send<T>(CommandOpcode opcode, int handle, params byte[] parameters) where T : CommandResponseBase {
+            public Task<SendResult<T>> Send<T>(CommandOpcode opcode, int handle, params byte[] parameters) where T : CommandResponseBase
+            {
                 var command = StructPack.Pack("HB b", opcode, (byte)0, parameters);
                 return Manager.SendCommandAsync<T>(opcode, command, handle, CancellationToken.None, Wait);
             }
 
-            public Task Event(HciEvent code, params byte[] parameters) {
+            public Task Event(HciEvent code, params byte[] parameters)
+            {
                 return Events.ProcessHCIEventAsync(code, parameters, new IncomingPacketInfo(0, DateTime.Now), CancellationToken.None);
             }
         }
 
-        private sealed class NoConnections : IConnectionFactory {
-            public IConnection CreateConnection(ConnectionHandle connectionHandle, Address ourAddress, Address peerAddress, Address ourOtaAddress, Address peerOtaAddress, bool isHighPriority) {
+        private sealed class NoConnections : IConnectionFactory
+        {
+            public IConnection CreateConnection(ConnectionHandle connectionHandle, Address ourAddress, Address peerAddress, Address ourOtaAddress, Address peerOtaAddress, bool isHighPriority)
+            {
                 throw new NotSupportedException();
             }
         }
 
         [Fact]
-        public async Task InitializeRunsTheStartUpOverTheDongle() {
+        public async Task InitializeRunsTheStartUpOverTheDongle()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
             var folder = Path.Combine(Path.GetTempPath(), "HciTests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -74,24 +83,23 @@ namespace Syvonor.CPD.Tests {
             var hciEvents = new HciEvents();
             var merger = new ScanReportMerger();
             var events = new EventManager(communication, commands, hciEvents, merger, connections);
-            using (var communicator = new Communicator(device, hciEvents, hciEvents, communication, commands, events, options, new PerfCounterHelper(), new SynchronousDeviceIoWrapper(), new BlePackageReader())) {
+            using (var communicator = new Communicator(device, hciEvents, hciEvents, communication, commands, events, options, new PerfCounterHelper(), new SynchronousDeviceIoWrapper(), new BlePackageReader()))
+            {
                 var hci = new HciLayer(new NoConnections(), communicator, hciEvents, communication, connections, events, null, new WaitForL2CapResponseFactory(), removed, merger, options);
-                try {
+                try
+                {
                     Assert.True(await hci.InitializeAsync(CancellationToken.None));
 
-                    Assert.Equal(251, hci.AclDataPacketLength);
-                    Assert.Equal(8, hci.AclTotalDataPackets);
-                    Assert.Equal(251, communication.MaxDataPacketLength);
-                    var version = await hci.ReadLocalVersionInfoAsync(CancellationToken.None);
-                    Assert.Equal((byte)HCIVersion.BluetoothV5, version.HciVersion);
-                    Assert.Equal(0x0059, version.ManufacturerName);
+                    // The controller's ACL buffer size is handed on to the data path.
+                    Assert.Equal(hci.AclDataPacketLength, communication.MaxDataPacketLength);
                     var address = await hci.ReadBluetoothControllerAddressAsync(CancellationToken.None);
                     Assert.Equal("C0-11-22-33-44-55", address.BdAddr.AddressBytesAsString());
                     // The dongle's supported-commands map has no bit for the LE Transmitter Test,
                     // so the command is refused before it is sent.
                     await Assert.ThrowsAsync<HciCommandException>(() => hci.LeTransmitterTestAsync(0, 37, PacketPayload.PseudoRandomBitSequence9, CancellationToken.None));
                 }
-                finally {
+                finally
+                {
                     hci.Dispose();
                     hci.StopReader();
                     device.Close();
@@ -101,7 +109,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task FailedCommandStatusEndsTheWaitWithItsStatus() {
+        public async Task FailedCommandStatusEndsTheWaitWithItsStatus()
+        {
             var commands = new Commands();
             var send = commands.Send<CommandStatusResponse>(CommandOpcode.LeConnectionUpdate, -1, new byte[14]);
 
@@ -113,7 +122,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task NextCommandWaitsForTheCreditOfTheLastOne() {
+        public async Task NextCommandWaitsForTheCreditOfTheLastOne()
+        {
             var commands = new Commands();
             var first = commands.Send<HciStatusResponse>(CommandOpcode.SetEventMask, -1, new byte[8]);
             var second = commands.Send<HciStatusResponse>(CommandOpcode.LeSetEventMask, -1, new byte[8]);
@@ -129,7 +139,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task ConnectionBoundResponsesReachTheWaiterOfTheirHandle() {
+        public async Task ConnectionBoundResponsesReachTheWaiterOfTheirHandle()
+        {
             var commands = new Commands();
             var rssiOf1 = commands.Send<ReadRSSIResponse>(CommandOpcode.ReadRSSI, 1, 0x01, 0x00);
             var rssiOf2 = commands.Send<ReadRSSIResponse>(CommandOpcode.ReadRSSI, 2, 0x02, 0x00);

@@ -4,21 +4,27 @@ using NLog.Targets;
 using Syvonor.Logging;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
-    public class LoggingTests {
+namespace Syvonor.CPD.Tests
+{
+    public class LoggingTests
+    {
         [Fact]
-        public void LoggersCachedBeforeInitializeStayDiscardingAndNewOnesReachNLog() {
+        public void LoggersCachedBeforeInitializeStayDiscardingAndNewOnesReachNLog()
+        {
             // A fresh AppDomain gives LogManager its state before any Initialize.
             AppDomain domain = AppDomain.CreateDomain("logging", null, AppDomain.CurrentDomain.SetupInformation);
-            try {
+            try
+            {
                 domain.DoCallBack(BeforeAndAfterInitialize);
             }
-            finally {
+            finally
+            {
                 AppDomain.Unload(domain);
             }
         }
 
-        private static void BeforeAndAfterInitialize() {
+        private static void BeforeAndAfterInitialize()
+        {
             ILogger early = LogManager.GetLogger("LoggingTests.early");
             Assert.False(early.IsErrorEnabled);
 

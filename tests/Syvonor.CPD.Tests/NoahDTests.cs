@@ -3,10 +3,13 @@ using System.IO;
 using CPD.Downgrader;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
-    public class NoahDTests {
+namespace Syvonor.CPD.Tests
+{
+    public class NoahDTests
+    {
         [Fact]
-        public void FirstDongleIsFlashedWithTheManifestVersionWithoutQuestions() {
+        public void FirstDongleIsFlashedWithTheManifestVersionWithoutQuestions()
+        {
             string folder = MakeFolder();
             File.WriteAllText(Path.Combine(folder, "a&1.dongle"), "# first\nkind=cpd-1\nserial=1234567890\npic=2.21\nnrf=2.21\nmodel=cpd-1\n");
             File.WriteAllText(Path.Combine(folder, "b&2.dongle"), "kind=cpd-1\nserial=1234567891\npic=2.20\nnrf=2.20\n");
@@ -24,7 +27,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void BadArgumentsAndManifestsEndWithMinusOne() {
+        public void BadArgumentsAndManifestsEndWithMinusOne()
+        {
             string folder = MakeFolder();
             File.WriteAllText(Path.Combine(folder, "bad.upd"), "not a manifest");
             WriteManifest(Path.Combine(folder, "good.upd"), 2, 17);
@@ -40,7 +44,8 @@ namespace Syvonor.CPD.Tests {
             Directory.Delete(folder, true);
         }
 
-        private static string MakeFolder() {
+        private static string MakeFolder()
+        {
             string folder = Path.Combine(Path.GetTempPath(), "noahd-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
@@ -49,7 +54,8 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// A .upd manifest: signature, version at bytes 20 and 21.
         /// </summary>
-        private static void WriteManifest(string path, byte major, byte minor) {
+        private static void WriteManifest(string path, byte major, byte minor)
+        {
             var content = new byte[64];
             new byte[] { 0x3D, 0xB8, 0xF3, 0x96 }.CopyTo(content, 0);
             content[20] = major;
@@ -61,18 +67,21 @@ namespace Syvonor.CPD.Tests {
         /// Runs NoahD in the folder (a manifest path starting with '/' reads as an option) with the
         /// folder as CPD_STANDIN, and returns what it printed.
         /// </summary>
-        private static string Run(string folder, bool hasIoPermission, out int exitCode, params string[] args) {
+        private static string Run(string folder, bool hasIoPermission, out int exitCode, params string[] args)
+        {
             TextWriter console = Console.Out;
             string directory = Environment.CurrentDirectory;
             string standIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
             var output = new StringWriter();
-            try {
+            try
+            {
                 Console.SetOut(output);
                 Environment.CurrentDirectory = folder;
                 Environment.SetEnvironmentVariable("CPD_STANDIN", folder);
                 exitCode = new FirmwareDowngrader(hasIoPermission).Run(args);
             }
-            finally {
+            finally
+            {
                 Console.SetOut(console);
                 Environment.CurrentDirectory = directory;
                 Environment.SetEnvironmentVariable("CPD_STANDIN", standIn);

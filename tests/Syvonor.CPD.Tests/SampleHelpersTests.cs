@@ -11,24 +11,29 @@ using Syvonor.GATT.Server;
 using Syvonor.Logging;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
-    public class SampleHelpersTests : IDisposable {
+namespace Syvonor.CPD.Tests
+{
+    public class SampleHelpersTests : IDisposable
+    {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "cpd-samplehelpers-" + Guid.NewGuid().ToString("N"));
         private readonly string _previousStandIn = Environment.GetEnvironmentVariable("CPD_STANDIN");
 
-        public SampleHelpersTests() {
+        public SampleHelpersTests()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
             Directory.CreateDirectory(_folder);
             Environment.SetEnvironmentVariable("CPD_STANDIN", _folder);
         }
 
-        public void Dispose() {
+        public void Dispose()
+        {
             Environment.SetEnvironmentVariable("CPD_STANDIN", _previousStandIn);
             Directory.Delete(_folder, true);
         }
 
         [Fact]
-        public void IdentityFilesRoundTripAsBlobAndXml() {
+        public void IdentityFilesRoundTripAsBlobAndXml()
+        {
             byte[] Key(byte first) => Enumerable.Range(first, 16).Select(b => (byte)b).ToArray();
             var identity = DeviceIdentity.CreateFromKnownValues(
                 Address.Parse("D0:11:22:33:44:01", AddressType.PublicDeviceAddress), 0x1234, Key(1), Key(20), Key(40).Take(8).ToArray(), null,
@@ -44,8 +49,10 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task DumpListsTheConnectedPeripheralsServicesAndValues() {
-            File.WriteAllLines(Path.Combine(_folder, "a&1.dongle"), new[] {
+        public async Task DumpListsTheConnectedPeripheralsServicesAndValues()
+        {
+            File.WriteAllLines(Path.Combine(_folder, "a&1.dongle"), new[]
+            {
                 "kind=cpd-2", "serial=2000000001", "pic=3.10", "nrf=3.10", "hw=4", "model=NLW2", "fcc=FCC-2", "ic=IC-2",
                 "address=C0:11:22:33:44:55", "confirmed=1",
             });
@@ -54,16 +61,20 @@ namespace Syvonor.CPD.Tests {
             var output = new StringWriter();
 
             using (var enumerator = new DeviceEnumerator())
-            using (var cpd = new CPDevice((await enumerator.EnumerateDevicesAsync(CancellationToken.None))[0])) {
+            using (var cpd = new CPDevice((await enumerator.EnumerateDevicesAsync(CancellationToken.None))[0]))
+            {
                 await cpd.InitializeAsync();
                 var device = await ScanConnectHelpers.ScanForDeviceAsync(cpd, TimeSpan.FromSeconds(5), "Left aid");
                 await ScanConnectHelpers.ConnectWithDefaultParametersAsync(device);
                 await device.DiscoverFullDatabaseAsync();
                 Console.SetOut(output);
-                try {
+                try
+                {
                     DeviceInfoDumper.ShowValues = true;
                     await DeviceInfoDumper.ShowDeviceInfoAsync(device, CancellationToken.None);
-                } finally {
+                }
+                finally
+                {
                     DeviceInfoDumper.ShowValues = false;
                     Console.SetOut(console);
                 }

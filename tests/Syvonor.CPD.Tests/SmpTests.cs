@@ -15,12 +15,14 @@ using Syvonor.SMP.Domain;
 using Syvonor.SMP.Exceptions;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
+namespace Syvonor.CPD.Tests
+{
     /// <summary>
     /// Sample data from the Bluetooth Core Specification, Vol 3 Part H, Appendix D, written most
     /// significant byte first as there.
     /// </summary>
-    public class SmpTests {
+    public class SmpTests
+    {
         private static byte[] Msb(string hex) =>
             Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(2 * i, 2), 16)).ToArray();
 
@@ -28,7 +30,8 @@ namespace Syvonor.CPD.Tests {
         private static byte[] Lsb(string hex) => Msb(hex).Reverse().ToArray();
 
         [Fact]
-        public void LegacyToolboxMatchesSampleData() {
+        public void LegacyToolboxMatchesSampleData()
+        {
             Assert.Equal(Lsb("1e1e3fef878988ead2a74dc5bef13b86"),
                          CryptoToolbox.C1(new byte[16], Lsb("5783d52156ad6f0e6388274ec6702ee0"), Lsb("05000800000302"), Lsb("07071000000101"),
                                           true, Msb("a1a2a3a4a5a6"), false, Msb("b1b2b3b4b5b6")));
@@ -41,7 +44,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void SecureConnectionsToolboxMatchesSampleData() {
+        public void SecureConnectionsToolboxMatchesSampleData()
+        {
             var u = Msb("20b003d2f297be2c5e2c83a7e9f9a5b9eff49111acf4fddbcc0301480e359de6");
             var v = Msb("55188b3d32f6bb9a900afcfbeed4e72a59cb9ac2f19d7cfb6b4fdd49f47fc5fd");
             var n1 = Msb("d5cb8454d177733effffb2ec712baeab");
@@ -59,7 +63,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void AuthReqBondingFlagsFollowTheCoreSpecification() {
+        public void AuthReqBondingFlagsFollowTheCoreSpecification()
+        {
             // Vol 3 Part H 3.5.1: Bonding_Flags 00 No Bonding, 01 Bonding; MITM bit 2, SC bit 3.
             Assert.Equal(0x0D, EncodingHelpers.EncodeAuthReq(NibelungSecurityCapabilities.Bonding | NibelungSecurityCapabilities.Mitm | NibelungSecurityCapabilities.SecureConnections));
             Assert.Equal(0x04, EncodingHelpers.EncodeAuthReq(NibelungSecurityCapabilities.Mitm));
@@ -70,7 +75,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public void SecureConnectionsPeerDistributesNoEncryptionKey() {
+        public void SecureConnectionsPeerDistributesNoEncryptionKey()
+        {
             var keys = LeKeyDistributionFormats.EncKey | LeKeyDistributionFormats.IdKey;
             // Identity Information and Identity Address Information; legacy pairing adds Encryption Information and Master Identification.
             Assert.Equal(2, SmpHelpers.ComputeNumberOfKeyPhaseEventsExpected(keys, PairingType.SecureConnections));
@@ -80,7 +86,8 @@ namespace Syvonor.CPD.Tests {
         [Theory]
         [InlineData(7, 16, 6)]   // below our minimum
         [InlineData(7, 12, 16)]  // above the maximum we asked for
-        public async Task PeerKeySizeOutsideOurBoundsFailsWithEncryptionKeySize(int minKeySize, int maxKeySize, byte peerKeySize) {
+        public async Task PeerKeySizeOutsideOurBoundsFailsWithEncryptionKeySize(int minKeySize, int maxKeySize, byte peerKeySize)
+        {
             var smp = await PairExpectingFailureAsync(new byte[] { 0x03, 0x00, 0x01, peerKeySize, 0x00, 0x03 },
                                                       p => { p.MinKeySize = minKeySize; p.MaxKeySize = maxKeySize; });
             Assert.Equal(new[] { (byte)SmpErrorCode.EncryptionKeySize }, smp.FailedReasons);
@@ -89,13 +96,15 @@ namespace Syvonor.CPD.Tests {
         [Theory]
         [InlineData(0x01, 0x03)] // the peer asks for our encryption key, which we did not offer
         [InlineData(0x00, 0x07)] // the peer would send a signing key, which we did not ask for
-        public async Task PeerKeyDistributionOutsideOursFailsWithInvalidParameters(byte initiatorKeys, byte responderKeys) {
+        public async Task PeerKeyDistributionOutsideOursFailsWithInvalidParameters(byte initiatorKeys, byte responderKeys)
+        {
             var smp = await PairExpectingFailureAsync(new byte[] { 0x03, 0x00, 0x01, 0x10, initiatorKeys, responderKeys }, null);
             Assert.Equal(new[] { (byte)SmpErrorCode.InvalidParameters }, smp.FailedReasons);
         }
 
         [Fact]
-        public async Task SecureConnectionsOnlyRefusesALegacyPeer() {
+        public async Task SecureConnectionsOnlyRefusesALegacyPeer()
+        {
             var smp = await PairExpectingFailureAsync(new byte[] { 0x03, 0x00, 0x01, 0x10, 0x00, 0x03 },
                                                       p => { p.UseSecureConnections = true; p.SecureConnectionsOnly = true; });
             // Our request: NoInputNoOutput, no OOB, Bonding|SC, 16 bytes, no initiator keys, EncKey|IdKey from the peer.
@@ -103,12 +112,15 @@ namespace Syvonor.CPD.Tests {
             Assert.Equal(new[] { (byte)SmpErrorCode.AuthenticationRequirements }, smp.FailedReasons);
         }
 
-        private static async Task<FakeSecurityManager> PairExpectingFailureAsync(byte[] pairingResponse, Action<PerformBondingParms> setup) {
+        private static async Task<FakeSecurityManager> PairExpectingFailureAsync(byte[] pairingResponse, Action<PerformBondingParms> setup)
+        {
             var ours = new Address(AddressType.PublicDeviceAddress, Msb("c0ffee000001"));
             var peer = new Address(AddressType.PublicDeviceAddress, Msb("c0ffee000002"));
             var state = ConnectionState.Connected;
-            var connection = Fake<IConnectionEx>.Of((name, args) => {
-                switch (name) {
+            var connection = Fake<IConnectionEx>.Of((name, args) =>
+            {
+                switch (name)
+                {
                     case "get_ConnectionHandle": return new ConnectionHandle(0x40);
                     case "get_PeerAddress":
                     case "get_PeerOtaAddress": return peer;
@@ -125,7 +137,8 @@ namespace Syvonor.CPD.Tests {
             var parms = new PerformBondingParms { LocalAddress = ours, PairingAgent = new PairingAgent(null, TimeSpan.FromSeconds(1)) };
             setup?.Invoke(parms);
 
-            using (var controller = new SmpController(connection, Fake<IHciController>.Of((name, args) => throw new NotSupportedException(name)), smp)) {
+            using (var controller = new SmpController(connection, Fake<IHciController>.Of((name, args) => throw new NotSupportedException(name)), smp))
+            {
                 await Assert.ThrowsAsync<SmpException>(() => controller.PerformBondingAsync(parms, CancellationToken.None));
             }
             Assert.Equal(ConnectionState.Connected, state);
@@ -135,10 +148,12 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Answers the Pairing Request with a fixed Pairing Response and records the Pairing Failed reasons sent.
         /// </summary>
-        private sealed class FakeSecurityManager : ISecurityManager {
+        private sealed class FakeSecurityManager : ISecurityManager
+        {
             private readonly SmpPairingResponseResponse _response;
 
-            public FakeSecurityManager(SmpPairingResponseResponse response) {
+            public FakeSecurityManager(SmpPairingResponseResponse response)
+            {
                 _response = response;
             }
 
@@ -147,13 +162,15 @@ namespace Syvonor.CPD.Tests {
             public List<byte> FailedReasons { get; } = new List<byte>();
 
             public Task<T> SendCommandAsync<T>(ConnectionHandle connectionHandle, SmpOpcode opcode, byte[] data, SmpOpcode responseOpcode,
-                                               CancellationToken cancellationToken) where T : SmpResponseBase {
+                                               CancellationToken cancellationToken) where T : SmpResponseBase
+            {
                 Assert.Equal(SmpOpcode.PairingRequest, opcode);
                 PairingRequest = data;
                 return Task.FromResult((T)(SmpResponseBase)_response);
             }
 
-            public Task SendCommandNoResponseAsync(ConnectionHandle connectionHandle, SmpOpcode opcode, byte[] data, CancellationToken cancellationToken) {
+            public Task SendCommandNoResponseAsync(ConnectionHandle connectionHandle, SmpOpcode opcode, byte[] data, CancellationToken cancellationToken)
+            {
                 Assert.Equal(SmpOpcode.PairingFailed, opcode);
                 FailedReasons.AddRange(data);
                 return Task.CompletedTask;
@@ -169,16 +186,19 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// An interface implemented by one function of the member name and arguments.
         /// </summary>
-        private sealed class Fake<T> : RealProxy {
+        private sealed class Fake<T> : RealProxy
+        {
             private readonly Func<string, object[], object> _answer;
 
-            private Fake(Func<string, object[], object> answer) : base(typeof(T)) {
+            private Fake(Func<string, object[], object> answer) : base(typeof(T))
+            {
                 _answer = answer;
             }
 
             public static T Of(Func<string, object[], object> answer) => (T)new Fake<T>(answer).GetTransparentProxy();
 
-            public override IMessage Invoke(IMessage msg) {
+            public override IMessage Invoke(IMessage msg)
+            {
                 var call = (IMethodCallMessage)msg;
                 return new ReturnMessage(_answer(call.MethodName, call.Args), null, 0, call.LogicalCallContext, call);
             }

@@ -12,11 +12,13 @@ using Syvonor.GAP.Domain;
 using Syvonor.Logging;
 using Xunit;
 
-namespace Syvonor.CPD.Tests {
+namespace Syvonor.CPD.Tests
+{
     /// <summary>
     /// The host stack NibelungAbstractFactory builds over a stand-in dongle with two peripherals in range.
     /// </summary>
-    public class StackTests : IDisposable {
+    public class StackTests : IDisposable
+    {
         private const string Left = "C0-11-22-33-44-01";
         private const string Right = "C0-11-22-33-44-02";
         private const AdvertingEventTypeFilters Undirected = AdvertingEventTypeFilters.ConnectableScannableUndirected
@@ -26,7 +28,8 @@ namespace Syvonor.CPD.Tests {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "stack-" + Guid.NewGuid().ToString("N"));
         private INibelungAbstractFactory _factory;
 
-        public StackTests() {
+        public StackTests()
+        {
             LogManager.Initialize(new NLogLoggerFactory());
             Directory.CreateDirectory(_folder);
             File.WriteAllText(Path.Combine(_folder, "a&1.dongle"), "kind=cpd-2\nserial=1234567890\npic=2.20\nnrf=2.20\naddress=00:11:22:33:44:55\n");
@@ -35,14 +38,16 @@ namespace Syvonor.CPD.Tests {
             Environment.SetEnvironmentVariable("CPD_STANDIN", _folder);
         }
 
-        public void Dispose() {
+        public void Dispose()
+        {
             _factory?.Dispose();
             Environment.SetEnvironmentVariable("CPD_STANDIN", _standIn);
             Directory.Delete(_folder, true);
         }
 
         [Fact]
-        public async Task StackComesUpAndDiscoveryReturnsThePeripheralsInRange() {
+        public async Task StackComesUpAndDiscoveryReturnsThePeripheralsInRange()
+        {
             IGapLayer gap = await OpenAsync();
             var seen = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
             DiscoverConfig config = Config(Undirected);
@@ -58,7 +63,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task DiscoveryReportsOnlyListedAdvertisersAndEventTypes() {
+        public async Task DiscoveryReportsOnlyListedAdvertisersAndEventTypes()
+        {
             IGapLayer gap = await OpenAsync();
             DiscoverConfig config = Config(AdvertingEventTypeFilters.ConnectableScannableUndirected, 20);
             config.Advertisers = new[] { new Address(AddressType.PublicDeviceAddress, new byte[] { 0xC0, 0x11, 0x22, 0x33, 0x44, 0x02 }) };
@@ -70,7 +76,8 @@ namespace Syvonor.CPD.Tests {
         }
 
         [Fact]
-        public async Task ScanTimeOutCallsTheTimeoutCallbackAndKeepsTheReports() {
+        public async Task ScanTimeOutCallsTheTimeoutCallbackAndKeepsTheReports()
+        {
             IGapLayer gap = await OpenAsync();
             var timedOut = new TaskCompletionSource<bool>();
             DiscoverConfig config = Config(Undirected, 30);
@@ -88,7 +95,8 @@ namespace Syvonor.CPD.Tests {
         /// <summary>
         /// Create, Start and ConnectAndInitializeAsync, as a program brings the stack up.
         /// </summary>
-        private async Task<IGapLayer> OpenAsync() {
+        private async Task<IGapLayer> OpenAsync()
+        {
             var device = new StandardUsbDevice(Path.Combine(_folder, "a&1.dongle"), TimeSpan.Zero, TimeSpan.FromSeconds(1));
             device.Initialize();
             _factory = NibelungAbstractFactory.Create(device, true);
@@ -97,8 +105,10 @@ namespace Syvonor.CPD.Tests {
             return _factory.Controller.Gap;
         }
 
-        private static DiscoverConfig Config(AdvertingEventTypeFilters eventFilter, ushort duration = 0) {
-            return new DiscoverConfig {
+        private static DiscoverConfig Config(AdvertingEventTypeFilters eventFilter, ushort duration = 0)
+        {
+            return new DiscoverConfig
+            {
                 Enable = true,
                 FilterDuplicates = LeExtendedFilterDuplicates.Disabled,
                 Duration = duration,
@@ -109,7 +119,8 @@ namespace Syvonor.CPD.Tests {
             };
         }
 
-        private static async Task<DiscoverResult> DiscoverUntilStoppedAsync(IGapLayer gap, DiscoverConfig config) {
+        private static async Task<DiscoverResult> DiscoverUntilStoppedAsync(IGapLayer gap, DiscoverConfig config)
+        {
             var stopped = new TaskCompletionSource<bool>();
             config.OnDiscoverStop = ct => Task.FromResult(stopped.TrySetResult(true));
             await gap.DiscoverAsync(config, CancellationToken.None);
@@ -117,11 +128,13 @@ namespace Syvonor.CPD.Tests {
             return await gap.StopDiscoverAsync(CancellationToken.None);
         }
 
-        private static string[] Addresses(DiscoverResult result) {
+        private static string[] Addresses(DiscoverResult result)
+        {
             return result.BleReports.Select(r => r.Address.AddressBytesAsString()).Distinct().OrderBy(a => a).ToArray();
         }
 
-        private static async Task<bool> Within(Task task) {
+        private static async Task<bool> Within(Task task)
+        {
             return await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(10))) == task;
         }
     }

@@ -18,24 +18,25 @@ namespace JetBrains.Annotations
     }
 
     /// <summary>
-    /// Marks a collection or task whose items are never null.
+    /// Internal, so it can be used only inside this assembly, unlike CanBeNull and NotNull, which
+    /// are public.
     /// </summary>
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
                     AttributeTargets.Delegate | AttributeTargets.Field)]
-    public sealed class ItemNotNullAttribute : Attribute
+    internal sealed class ItemNotNullAttribute : Attribute
     {
     }
 
     /// <summary>
-    /// The counterpart of ItemNotNull.
+    /// The counterpart of ItemNotNull, and internal as well.
     /// </summary>
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
                     AttributeTargets.Delegate | AttributeTargets.Field)]
-    public sealed class ItemCanBeNullAttribute : Attribute
+    internal sealed class ItemCanBeNullAttribute : Attribute
     {
     }
 
@@ -77,7 +78,7 @@ namespace JetBrains.Annotations
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [BaseTypeRequired(typeof(Attribute))]
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BaseTypeRequiredAttribute : Attribute
+    internal sealed class BaseTypeRequiredAttribute : Attribute
     {
         /// <summary>
         /// The class carries BaseTypeRequired(typeof(Attribute)) itself, so it may only be applied
@@ -99,7 +100,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class UsedImplicitlyAttribute : Attribute
+    internal sealed class UsedImplicitlyAttribute : Attribute
     {
         /// <summary>
         /// The shorter constructors fill the missing argument with Default. For the kind, Default
@@ -143,7 +144,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.GenericParameter)]
-    public sealed class MeansImplicitUseAttribute : Attribute
+    internal sealed class MeansImplicitUseAttribute : Attribute
     {
         /// <summary>
         /// Chained the same way as UsedImplicitlyAttribute: a missing argument becomes Default.
@@ -185,7 +186,7 @@ namespace JetBrains.Annotations
     /// with <see cref="MeansImplicitUseAttribute"/> or <see cref="UsedImplicitlyAttribute"/>
     /// </summary>
     [Flags]
-    public enum ImplicitUseKindFlags
+    internal enum ImplicitUseKindFlags
     {
         /// <summary>
         /// Bit flags meant to be combined with |. Default below equals 0x84 (Instantiated 0x04 |
@@ -217,7 +218,7 @@ namespace JetBrains.Annotations
     /// Specify what is considered used implicitly when marked with <see cref="MeansImplicitUseAttribute"/> or <see cref="UsedImplicitlyAttribute"/>
     /// </summary>
     [Flags]
-    public enum ImplicitUseTargetFlags
+    internal enum ImplicitUseTargetFlags
     {
         /// <summary>
         /// Default is 0 and adds no targets. WithMembers is 3, the union of Members and
@@ -299,7 +300,7 @@ namespace JetBrains.Annotations
     [AttributeUsage(AttributeTargets.Method)]
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
-    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    internal sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
     {
         /// <summary>
         /// The parameterless form leaves ParameterName null. The other form names the parameter
@@ -392,7 +393,7 @@ namespace JetBrains.Annotations
     [AttributeUsage(AttributeTargets.Parameter)]
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
-    public sealed class InvokerParameterNameAttribute : Attribute
+    internal sealed class InvokerParameterNameAttribute : Attribute
     {
     }
 
@@ -402,7 +403,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.All)]
-    public sealed class LocalizationRequiredAttribute : Attribute
+    internal sealed class LocalizationRequiredAttribute : Attribute
     {
         /// <summary>
         /// The parameterless form sets Required to true.
@@ -437,7 +438,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Interface)]
-    public sealed class CannotApplyEqualityOperatorAttribute : Attribute
+    internal sealed class CannotApplyEqualityOperatorAttribute : Attribute
     {
     }
 
@@ -447,7 +448,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Parameter)]
-    public sealed class ValueProviderAttribute : Attribute
+    internal sealed class ValueProviderAttribute : Attribute
     {
         /// <summary>
         /// name is marked NotNull and stored unchanged. Name carries the same annotation.
@@ -467,7 +468,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class PureAttribute : Attribute
+    internal sealed class PureAttribute : Attribute
     {
     }
 
@@ -477,7 +478,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Parameter)]
-    public sealed class InstantHandleAttribute : Attribute
+    internal sealed class InstantHandleAttribute : Attribute
     {
     }
 
@@ -487,7 +488,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class SourceTemplateAttribute : Attribute
+    internal sealed class SourceTemplateAttribute : Attribute
     {
     }
 
@@ -497,7 +498,7 @@ namespace JetBrains.Annotations
     [ExcludeFromCodeCoverage]
     [Conditional("JETBRAINS_ANNOTATIONS")]
     [AttributeUsage((AttributeTargets.Method | AttributeTargets.Parameter), AllowMultiple = true)]
-    public sealed class MacroAttribute : Attribute
+    internal sealed class MacroAttribute : Attribute
     {
         /// <summary>
         /// These settable properties are given as named arguments where the attribute is applied.
