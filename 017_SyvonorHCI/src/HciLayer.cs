@@ -937,8 +937,8 @@ namespace Syvonor.HCI
             HciParameterValidator.ValidateExtendedScanParameters(parms);
 
             // Merging of scan reports with their scan responses is switched on only for an active
-            // 1M scan (only it gets scan responses) with MergeDuplicateScanResultEvents enabled. Every other call switches it off, so each
-            // call replaces the previous choice.
+            // 1M scan (only it gets scan responses) with MergeDuplicateScanResultEvents enabled.
+            // Every other call switches it off, so each call replaces the previous choice.
             _eventManager.EnableScanMerging(parms.Phy1M != null &&
                                             parms.Phy1M.ScanType == LeExtendedScanTypes.Active &&
                                             _options.AreFeaturesEnabled(FeatureFlags.MergeDuplicateScanResultEvents));
