@@ -42,6 +42,7 @@ namespace Syvonor.Communication
         private bool _interceptConnectionParametersUpdated;
         private bool _interceptOnMtuSizeChange;
         private bool _interceptOnSecurityRequest;
+        private bool _interceptOnSmpError;
 
         private bool _disposed;
 
@@ -140,13 +141,18 @@ namespace Syvonor.Communication
 
         public event AsyncEventHandler<SmpErrorEventArgs> OnSmpError
         {
-            // Unlike the other events there is no guard flag here, so each add hooks the SMP
-            // controller again. Two subscribers therefore mean two relay hooks on the controller.
+            // A guard flag ensures the SMP controller is hooked only once, however many
+            // subscribers are added.
             add
             {
-                // ensure event throttling is active
-                var smpController = this.GetController<ISmpController>();
-                smpController.OnSmpError += this.Throttle_OnSmpErrorAsync;
+                if (!this._interceptOnSmpError)
+                {
+                    // ensure event throttling is active
+                    var smpController = this.GetController<ISmpController>();
+                    smpController.OnSmpError += this.Throttle_OnSmpErrorAsync;
+                    this._interceptOnSmpError = true;
+                }
+
                 this._onSmpError += value;
             }
 
