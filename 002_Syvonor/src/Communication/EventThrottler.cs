@@ -75,7 +75,8 @@ namespace Syvonor.Communication
                     return;
 
                 Logger.Debug(value ? "Enable Event Throttling" : "Disable Event Throttling");
-                _throttleEvents = value;
+                lock (_eventLock)
+                    _throttleEvents = value;
 
                 //If events were turned off, flush cache of events
                 if (!_throttleEvents)
@@ -101,19 +102,41 @@ namespace Syvonor.Communication
                 var releaseEvent = blockUntilExecuted ? new ManualResetEvent(false) : null;
 
                 //An event of the same type replaces the queued one and moves to the end of the order
+                var queued = false;
                 lock (_eventLock)
                 {
-                    // A replaced entry is not disposed or set, so a caller blocked on it waits
-                    // until the 120 s timeout.
-                    _events[eventType] = new ActionAsyncEvent(eventAction, releaseEvent, _eventIndex++);
+                    // A replaced entry has its waiter released and its handle disposed.
+                    if (_throttleEvents)
+                    {
+                        if (_events.TryGetValue(eventType, out var replaced))
+                        {
+                            replaced.WaitEvent?.SafeSet();
+                            replaced.Dispose();
+                        }
+                        _events[eventType] = new ActionAsyncEvent(eventAction, releaseEvent, _eventIndex++);
+                        queued = true;
+                    }
                 }
 
-                if (blockUntilExecuted)
+                if (!queued)
+                {
+                    releaseEvent?.Dispose();
+                    Logger.Debug("Invoking event directly: {0}", eventType);
+                    await eventAction().ConfigureAwait(false);
+                }
+                else if (blockUntilExecuted)
                 {
                     Logger.Debug("Block waiting for event to be released: {0}", eventType);
                     // Blocks the thread synchronously despite the async signature; the result of
                     // WaitOne is ignored, so a timeout returns like a release.
-                    releaseEvent.WaitOne(MaxInvokeEventWaitTime);
+                    try
+                    {
+                        releaseEvent.WaitOne(MaxInvokeEventWaitTime);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The handle is only disposed after it has been set.
+                    }
                     Logger.Debug("Unblocking event: {0}", eventType);
                 }
             }
