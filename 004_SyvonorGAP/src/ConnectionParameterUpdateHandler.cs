@@ -116,9 +116,9 @@ namespace Syvonor.GAP
             if (!eventArgs.Equals(onEventEt))
                 Logger.Debug("User has overwritten L2CAP Signalling requested parameters. Modified values:\r\n\t{0}", onEventEt);
 
-            // Cancel is read from the object that was passed to the handler, not the one it
-            // returned. A returned replacement cannot cancel by itself.
-            if (eventArgs.Cancel)
+            // Cancel is read from the object that was passed to the handler and from the one it
+            // returned. Either one can cancel the update.
+            if (eventArgs.Cancel || onEventEt.Cancel)
             {
                 Logger.Debug("L2CAP Signalling user handler choose to cancel Update Request. Sending Reject!");
                 await SendUpdateRejectAsync(args.ConnectionHandle, cancellationToken);
