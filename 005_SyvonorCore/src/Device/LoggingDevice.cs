@@ -47,17 +47,11 @@ namespace Syvonor.Core.Device
 
         public override async Task<AsyncReadResult> ReadAsync(int bytesToRead)
         {
-            // The continuation runs only on success. If the read faults or is cancelled, the
-            // continuation is cancelled, so awaiting it throws a TaskCanceledException instead of
-            // the original error.
-            return await base.ReadAsync(bytesToRead)
-                .ContinueWith(r =>
-                    {
-                        LogIncoming(r.Result.Buffer);
-                        return r.Result;
-                    },
-                    TaskContinuationOptions.OnlyOnRanToCompletion)
-                .ConfigureAwait(false);
+            // Incoming data is logged only after a successful read; if the read faults or is
+            // cancelled, the original exception reaches the caller.
+            var result = await base.ReadAsync(bytesToRead).ConfigureAwait(false);
+            LogIncoming(result.Buffer);
+            return result;
         }
 
         public override void Write(params byte[] data)
