@@ -104,7 +104,7 @@ public class PerfCounterHelper : IPerfCounterHelper, IDisposable
             throw new ArgumentNullException(nameof(instanceName));
         }
 
-        if (_counterInfo == null)
+        if (_counters == null)
         {
             return;
         }
