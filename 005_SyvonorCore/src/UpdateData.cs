@@ -101,9 +101,9 @@ namespace Syvonor.Core
                     expectedAddress = blockAddress = ud.Address;
                 }
 
-                // Limited to the room left in buf, so a block that runs past the requested length
-                // is cut short.
-                var amountToCopy = Math.Min(ud.Data.Count, length - count);
+                // Limited to the room left before endAddress, so a block that runs past the requested
+                // length is cut short.
+                var amountToCopy = Math.Min(ud.Data.Count, endAddress - expectedAddress);
                 Buffer.BlockCopy(ud._buffer, 0, buf, count, amountToCopy);
                 count += amountToCopy;
                 expectedAddress += amountToCopy;
