@@ -55,9 +55,8 @@ namespace Syvonor.Core
         {
             lock (_workerLock)
             {
-                // IsRunning is set by the new thread itself, so it stays false until ThreadMethod
-                // takes the lock. While running, an already-set event is returned so callers do
-                // not block.
+                // IsRunning is set here, before the new thread starts. While running, an
+                // already-set event is returned so callers do not block.
                 if (IsRunning)
                 {
                     return new WaitEvent(true);
@@ -98,6 +97,7 @@ namespace Syvonor.Core
                 // has an event to set.
                 _stoppedEvent = new WaitEvent();
 
+                IsRunning = true;
                 t.Start();
                 return _startedEvent;
             }
@@ -260,6 +260,10 @@ namespace Syvonor.Core
                 if (Monitor.TryEnter(_workerLock, MaxClosedownWaitTime))
                 {
                     IsRunning = false;
+                    // Cleared under the lock. The next start needs CancellationToken set
+                    // again.
+                    _cts = null;
+                    CancellationToken = CancellationToken.None;
 
                     try
                     {
@@ -276,11 +280,6 @@ namespace Syvonor.Core
                     Logger.Warn("WorkerThreadBase timeout waiting for close lock: {0} (timeout: {1})", _concreteName, MaxClosedownWaitTime);
                 }
             }
-
-            // Cleared after the lock is released. The next start needs CancellationToken set
-            // again.
-            _cts = null;
-            CancellationToken = CancellationToken.None;
         }
 
         protected abstract void WorkerMethod(CancellationToken cancellationToken, bool restartedFromException);
