@@ -110,11 +110,14 @@ namespace Syvonor.GATT.Domain
     /// </summary>
     public void Dispose()
     {
-      foreach (SafeCommandWaitEvent<T> commandWaitEvent in _eventList)
+      lock (_listLock)
       {
-        commandWaitEvent.Dispose();
+        foreach (SafeCommandWaitEvent<T> commandWaitEvent in _eventList)
+        {
+          commandWaitEvent.Dispose();
+        }
+        _eventList.Clear();
       }
-      _eventList.Clear();
     }
 
 
