@@ -145,7 +145,7 @@ namespace Syvonor.GATT.Server
                 return string.Format("0x{1:x2}{0:x2}", _uuid[12], _uuid[13]);
             }
             
-            return string.Format("{15:x2}{14:x2}{13:x2}{12:x2}-{11:x2}{10:x2}-{9:x2}{8:x2}-{7:x2}{6:x2}{5:x2}{4:x2}{3:x2}{2:x2}{1:x2}{0:x2}",
+            return string.Format("{15:x2}{14:x2}{13:x2}{12:x2}-{11:x2}{10:x2}-{9:x2}{8:x2}-{7:x2}{6:x2}-{5:x2}{4:x2}{3:x2}{2:x2}{1:x2}{0:x2}",
                 _uuid[0], _uuid[1], _uuid[2], _uuid[3], _uuid[4], _uuid[5], _uuid[6], _uuid[7], _uuid[8], _uuid[9], _uuid[10], _uuid[11], _uuid[12], _uuid[13], _uuid[14], _uuid[15]);
         }
     }
