@@ -676,8 +676,8 @@ namespace Syvonor.Device.USB
          // Short-packet handling is turned off and partial reads are turned on, so a read finishes
          // on a short packet instead of waiting for the full length.
          SetPipePolicyInternal(pipeId, IgnoreShortPacketsPolicy, (byte)0);
-         // Casting to ushort wraps timeouts above 65535 ms; for example, 70000 ms becomes 4464 ms.
-         int timeout = pipeDirection == PipeDirection.In ? (ushort)_readPipeTimeout.TotalMilliseconds : (ushort)_writePipeTimeout.TotalMilliseconds;
+         // The transfer timeout policy takes a 4-byte value in milliseconds.
+         int timeout = pipeDirection == PipeDirection.In ? (int)_readPipeTimeout.TotalMilliseconds : (int)_writePipeTimeout.TotalMilliseconds;
          SetPipePolicyInternal(pipeId, PipeTransferTimeoutPolicy, timeout);
          SetPipePolicyInternal(pipeId, AllowPartialReadsPolicy, (byte)1);
          SetPipePolicyInternal(pipeId, RawIoPolicy, (byte)0);
@@ -828,22 +828,9 @@ namespace Syvonor.Device.USB
 
          if (completedSynchronously)
          {
-            // A synchronous completion can still queue the completion callback to the thread pool,
-            // and that callback also unpacks and frees this same overlapped.
-            Overlapped.Unpack(nativeOverlapped);
-
-            int bytesRead = GetOverlappedReadBytes(nativeOverlapped, tcs);
-            // GetOverlappedReadBytes faults the task when the overlapped result can't be read;
-            // this path then returns without freeing the overlapped.
-            if (tcs.Task.IsFaulted)
-            {
-               return tcs.Task;
-            }
-
-            Overlapped.Free(nativeOverlapped);
-
-            var result = new AsyncReadResult(buffer, bytesRead);
-            tcs.TrySetResult(result);
+            // A synchronous completion still queues the completion callback to the thread pool,
+            // and that callback reads the byte count, sets the result and frees this overlapped.
+            return tcs.Task;
          }
          else
          {
