@@ -146,6 +146,8 @@ namespace Syvonor.CPD.Tests
             Assert.Equal(reversed, (await peer.ReadCharacteristicValueAsync(longValue)).Data);
             await peer.WriteValueReliableAsync(value, 0, new byte[] { 1, 2, 3 });
             Assert.Equal(new byte[] { 1, 2, 3 }, (await peer.ReadCharacteristicValueAsync(value)).Data);
+            await peer.WriteValueReliableAsync(value, 2, new byte[] { 9, 8 });
+            Assert.Equal(new byte[] { 1, 2, 9, 8 }, (await peer.ReadCharacteristicValueAsync(value)).Data);
 
             await peer.EnableNotificationsAsync(status);
             await peer.WriteValueAsync(value, new byte[] { 4, 5 });

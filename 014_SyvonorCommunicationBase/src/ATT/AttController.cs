@@ -792,7 +792,7 @@ namespace Syvonor.Communication.Base.ATT
             int maxPartLength = MtuSize - 5;
             do
             {
-                var part = data.SubArray(index, maxPartLength);
+                var part = data.SubArray(index - offset, maxPartLength);
                 var prepareWriteResponse = await PrepareWriteRequestAsync(attributeHandle, index, part, cancellationToken).ConfigureAwait(false);
                 // Each echoed part is checked against what was sent; on any difference the queued
                 // writes are cancelled before throwing, so the server is not left holding a
@@ -819,7 +819,7 @@ namespace Syvonor.Communication.Base.ATT
                 }
 
                 index += (ushort)part.Length;
-            } while (index < data.Length);
+            } while (index - offset < data.Length);
 
             // And do the write
             return await ExecuteWriteRequestAsync(cancellationToken).ConfigureAwait(false);
