@@ -37,24 +37,28 @@ namespace Syvonor.Communication.Base.ATT
         public void ActivateAttInput(ConnectionHandle connectionHandle)
         {
             List<QueuedAttPackage>? queuedPackages = null;
-            lock (_queueLock)
+            while (true)
             {
-                _activatedConnections.Add(connectionHandle.Value);
-                if (_queuedPackages.TryRemove(connectionHandle.Value, out List<QueuedAttPackage>? packets))
+                lock (_queueLock)
                 {
-                    queuedPackages = packets.ToList();
-                }
-                if (queuedPackages != null)
-                {
-                    foreach (var queuedPackage in queuedPackages)
+                    queuedPackages = null;
+                    if (_queuedPackages.TryRemove(connectionHandle.Value, out List<QueuedAttPackage>? packets))
                     {
-                        // Delivery happens while holding the lock, so a new packet for this
-                        // connection waits in TryAddPacketAsync until the backlog is done, which
-                        // keeps the order.
-                        OnPacketDispatchAsync(connectionHandle, queuedPackage.Data, CancellationToken.None).Wait();
+                        queuedPackages = packets.ToList();
+                    }
+                    if (queuedPackages == null)
+                    {
+                        _activatedConnections.Add(connectionHandle.Value);
+                        return;
                     }
                 }
-
+                foreach (var queuedPackage in queuedPackages)
+                {
+                    // Delivery happens outside the lock; a new packet for this connection is
+                    // queued again meanwhile and delivered on the next pass before the
+                    // connection is activated, which keeps the order.
+                    OnPacketDispatchAsync(connectionHandle, queuedPackage.Data, CancellationToken.None).Wait();
+                }
             }
         }
 
