@@ -280,15 +280,17 @@ namespace Syvonor.Communication.Base.ATT
 			if (Logger.IsDebugEnabled)
 				Logger.Debug("SendAttCommand(Response-Opcode: {0}, Connection Handle: {1}, Data: {2})", responseOpcode, connectionHandle, data.ToHexString(false));
 
-			var ctLocal = _cts.Token;
 			// The caller's token is linked to the layer-wide source, so cancelling it also ends
 			// the wait for the per-connection lock.
-			var reg = cancellationToken.Register(() => _cts.Cancel());
+			var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, cancellationToken);
+			var ctLocal = linkedCts.Token;
 
 			var attLock = _attLocks.GetOrAdd(connectionHandle, new SemaphoreSlim(1, 1));
+			var lockTaken = false;
 			try
 			{
 				await attLock.WaitAsync(ctLocal).ConfigureAwait(false);
+				lockTaken = true;
 				// The check is repeated after the lock is acquired. The connection may have been
 				// invalidated by a timeout of the request that held the lock.
 				EnsureNotInvalidated(connectionHandle);
@@ -321,7 +323,9 @@ namespace Syvonor.Communication.Base.ATT
 			}
 			finally
 			{
-				attLock.SafeRelease();
+				if (lockTaken)
+					attLock.SafeRelease();
+				linkedCts.Dispose();
 			}
 		}
 
@@ -406,14 +410,14 @@ namespace Syvonor.Communication.Base.ATT
 			Logger.Error(ex, "Exception waiting for command: {0} : {1}", responseOpcode, ex.Message);
 
 			//
-			// If a timeout just occurred, force it off otherwise subsequent responses
-			// may be lost
+			// If a timeout or a cancellation just occurred, force it off otherwise subsequent
+			// responses may be lost
 			//
-			if (ex is L2CapWaitTimeoutException)
+			if (ex is L2CapWaitTimeoutException || ex is OperationCanceledException)
 			{
 				Logger.Debug("ATT Timeout. Removing wfr manually");
-				// A timed-out waiter would otherwise stay queued under its opcode. It would then
-				// take the next matching response meant for a later request on the same
+				// A timed-out or cancelled waiter would otherwise stay queued under its opcode. It
+				// would then take the next matching response meant for a later request on the same
 				// connection.
 				var wfr = FindRemoveWaitResponse(responseOpcode, connectionHandle);
 				Logger.Debug($"{nameof(FindRemoveWaitResponse)}: {{0}}",
@@ -692,7 +696,7 @@ namespace Syvonor.Communication.Base.ATT
 
 		private bool HandleSlaveGattServerRequest(ConnectionHandle connectionHandle, RequestCommandOpcode opcode, ushort attMtuSize, byte[] packet)
 		{
-			return _gattServerInternal.Query(packet, connectionHandle, attMtuSize);
+			return _gattServerInternal?.Query(packet, connectionHandle, attMtuSize) ?? false;
 		}
 
 		private IAttController GetControllerForHandle(ConnectionHandle handle)
@@ -744,7 +748,7 @@ namespace Syvonor.Communication.Base.ATT
 			_attResponseQueue.RemoveConnection(e.ConnectionHandle);
 			// The local GATT server is told as well, so it can drop its own state for this
 			// connection.
-			_gattServerInternal.OnDeviceDisconnected(e.ConnectionHandle);
+			_gattServerInternal?.OnDeviceDisconnected(e.ConnectionHandle);
 			return Task.CompletedTask;
 		}
 
