@@ -46,10 +46,11 @@ namespace Syvonor.Communication.Base
 		{
 			using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
 			{
-				// Cancelling completes the shared source for every waiter, not just this one,
-				// leaving the event set.
-				cts.Token.Register(() => Set());
-				await Task.WhenAny(_taskCompletionSource.Task).ConfigureAwait(false);
+				// Cancelling completes only this waiter's own source; the shared event is left
+				// untouched.
+				var cancelSource = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+				cts.Token.Register(() => cancelSource.TrySetResult(true));
+				await Task.WhenAny(_taskCompletionSource.Task, cancelSource.Task).ConfigureAwait(false);
 			}
 
 			// Throws only when the caller's own token was cancelled; a genuine Set returns true.
