@@ -235,14 +235,14 @@ namespace Syvonor.Communication.Base
 
 		private static string ParseEncryptionChangeEvent(byte[] buffer)
 		{
-			if (buffer.Length < 6)
+			if (buffer.Length < 7)
 			{
 				return "Malformed Encryption Change Event";
 			}
 
-			// Layout: status at 3, handle at 3..4 read over the status, then enabled at 5.
-			var handle = BitConverter.ToUInt16(buffer, 3);
-			var enabled = MapEncryptionEnable(buffer[5]);
+			// Layout: status at 3, handle at 4..5, then enabled at 6.
+			var handle = BitConverter.ToUInt16(buffer, 4);
+			var enabled = MapEncryptionEnable(buffer[6]);
 
 			return $"Encryption Change Event. Handle: {handle}, Enabled: {enabled}";
 		}
@@ -341,11 +341,11 @@ namespace Syvonor.Communication.Base
 				case LegacyCommand:
 				case LegacyPicCommand:
 				case LegacyJalvivikCommand:
-					// Always true after the length check of 7; index 6 is the opcode's high byte,
-					// not a legacy opcode.
+					// Always true after the length check of 7; the event carries no legacy opcode,
+					// so the wrapping opcode is logged with its status.
 					if (buffer.Length > 6)
 					{
-						return MapLegacyCommandName(buffer[6], buffer, 7);
+						return $"Command Status Event - 0x{command:X4}, Status: {MapHciStatusCode(status)}, Free Command buffers: {numOpCodes}";
 					}
 
 					break;
