@@ -421,6 +421,8 @@ namespace Syvonor.Communication.Base.GATT
       if (minHandle.Value >= maxHandle.Value) { return new List<Characteristic>(); }
 
       var retList = new List<ICharacteristic>(10);
+      // Every characteristic read, matched or not, so descriptor ranges use the true neighbours.
+      var allList = new List<ICharacteristic>(10);
 
       var startHandle = minHandle;
 
@@ -435,19 +437,20 @@ namespace Syvonor.Communication.Base.GATT
         foreach (var pair in result.Items)
         {
           var characteristic = CreateCharacteristics(pair);
+          allList.Add(characteristic);
+          if (exitOnFirstDiscovery && (retList.Count > 0 || processedList.Count > 0))
+          {
+            // With early exit, the declaration following the match bounds its descriptor range.
+            retList.AddRange(processedList);
+            SetDescriptorHandles(allList, maxHandle);
+            return retList;
+          }
           lastValueHandle = characteristic.ValueHandle;
           // The filter sees each characteristic in turn. lastValueHandle is updated before the
           // filter runs, so characteristics that are filtered out still advance the search.
           if (filter(characteristic))
           {
             processedList.Add(characteristic);
-            if (exitOnFirstDiscovery)
-            {
-              // With early exit, the next declaration has not been read, so this characteristic's
-              // range is bounded by maxHandle, as it would be for the last characteristic.
-              SetDescriptorHandleForLast(characteristic, maxHandle);
-              return processedList;
-            }
           }
         }
 
@@ -460,7 +463,7 @@ namespace Syvonor.Communication.Base.GATT
         startHandle = endHandle.AddOneHandle();
       }
 
-      SetDescriptorHandles(retList, maxHandle);
+      SetDescriptorHandles(allList, maxHandle);
 
       return retList;
     }
@@ -938,15 +941,15 @@ namespace Syvonor.Communication.Base.GATT
       // Throwing ArgumentException directs the caller to the long-write methods for larger values.
       if (!WriteDataFitMtuSize(dataLength))
       {
-        throw new ArgumentException($"Data ({dataLength} bytes) does not fit in MTU buffer (max {AttController.MtuSize} bytes). Use Write Long instead");
+        throw new ArgumentException($"Data ({dataLength} bytes) does not fit in MTU buffer (max {AttController.MtuSize - 3} bytes). Use Write Long instead");
       }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private bool WriteDataFitMtuSize(int dataLength)
     {
-      // The limit is compared against the MTU size reported by the controller.
-      return dataLength <= AttController.MtuSize;
+      // Opcode and handle take 3 bytes of the MTU size reported by the controller.
+      return dataLength <= AttController.MtuSize - 3;
     }
   }
 }
