@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Timers;
 using Syvonor.Core.Domain;
 
@@ -95,6 +96,7 @@ namespace Syvonor.Communication.Base.GATT.Server
         {
             private ConnectionHandle _connHandle;
             private ConcurrentQueue<CommandTimer> _queue;
+            private readonly object _queueLock = new object();
 
             public Internal(ConnectionHandle connectionHandle)
             {
@@ -108,12 +110,14 @@ namespace Syvonor.Communication.Base.GATT.Server
                 // The queue watches for expiry itself, so an expired timer can leave the queue
                 // before the callback runs.
                 t.Elapsed += Timer_Elapsed;
-                _queue.Enqueue(t);
+                lock (_queueLock) _queue.Enqueue(t);
             }
 
             public bool RemoveTimer(out CommandTimer timer)
             {
-                if (_queue.TryDequeue(out timer))
+                bool dequeued;
+                lock (_queueLock) dequeued = _queue.TryDequeue(out timer);
+                if (dequeued)
                 {
                     timer.Elapsed -= Timer_Elapsed;
                     timer.Stop();
@@ -131,7 +135,7 @@ namespace Syvonor.Communication.Base.GATT.Server
                 // this timer cannot fire again.
                 timer.Elapsed -= Timer_Elapsed;
                 timer.Stop();
-                _queue.TryDequeue( out timer );
+                lock (_queueLock) _queue = new ConcurrentQueue<CommandTimer>(_queue.Where(t => t != timer));
                 timer.Dispose();
 
                 timer.TimerCallback?.Invoke(_connHandle);
