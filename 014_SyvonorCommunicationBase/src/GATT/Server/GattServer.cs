@@ -140,6 +140,7 @@ namespace Syvonor.Communication.Base.GATT.Server
         {
             // cancel any pending indication sequence for this connection when the connection closed
             InvalidateSendIndicationQueue(connectionHandle);
+            _commandTimers?.RemoveConnectionTimers(connectionHandle);
 
             GetGattServerThread().OnDeviceDisconnected(connectionHandle);
         }
@@ -1124,7 +1125,7 @@ namespace Syvonor.Communication.Base.GATT.Server
 
         private byte[] ReadMultipleVariable(byte[] request, IConnection connection, ConnectionHandle connectionHandle, ushort attMtuSize)
         {
-            if (request.Length < 5)
+            if (request.Length < 5 || request.Length % 2 == 0)
             {
                 return ReportError(RequestCommandOpcode.ReadMultipleVariableRequest, AttErrorCode.InvalidPDU);
             }
@@ -1369,7 +1370,7 @@ namespace Syvonor.Communication.Base.GATT.Server
 
                     if (curEntry.FixedSize)
                     {
-                        if (entry.Offset + entry.Buffer.Length != curEntry.MaxValueSize)
+                        if (entry.Offset + entry.Buffer.Length > curEntry.MaxValueSize)
                         {
                             // Reset the buffer
                             _prepWriteDb.Remove(connectionHandle);
@@ -1389,9 +1390,18 @@ namespace Syvonor.Communication.Base.GATT.Server
                     Array.Copy(entry.Buffer, 0, sum, entry.Offset, entry.Buffer.Length);
                 }
 
+                if (curEntry.FixedSize && sum.Length != curEntry.MaxValueSize)
+                {
+                    // Reset the buffer
+                    _prepWriteDb.Remove(connectionHandle);
+                    return ReportError(RequestCommandOpcode.ExecuteWriteRequest, handle, AttErrorCode.InvalidAttributeLength);
+                }
+
                 AttErrorCode errorCode = curEntry.SetValue(connectionHandle, sum, false);
                 if (errorCode != AttErrorCode.NoError)
                 {
+                    // Reset the buffer
+                    _prepWriteDb.Remove(connectionHandle);
                     return ReportError(RequestCommandOpcode.ExecuteWriteRequest, handle, errorCode);
                 }
             }
@@ -1651,7 +1661,7 @@ namespace Syvonor.Communication.Base.GATT.Server
             {
                 Logger.Debug("Command without response ({0} ({1:X2}))", (RequestCommandOpcode)(byte)opcode, opcode);
 
-                if ((request[0] & AttPDUCommandFlag) == AttPDUCommandFlag)
+                if (request.Length == 0 || (request[0] & AttPDUCommandFlag) == AttPDUCommandFlag)
                 {
                     Logger.Warn($"Unhandled Slave ATT request COMMAND received: {opcode} (0x{(byte)opcode:X}. Packet: {request.ToHexString()} - ignoring");
                 }
