@@ -40,6 +40,7 @@ namespace Syvonor.Communication.Base.HCI.Events
          // ToList enumerates the reports once, here, so a lazy source is evaluated at construction
          // time.
          Reports = new ReadOnlyCollection<LeExtendedAdvertisingReport>(reports.ToList());
+         NumReports = (byte)Reports.Count;
       }
    }
 }
