@@ -39,12 +39,14 @@ namespace Syvonor.Communication.Base.SMP
         {
             // A source that already exists is reused, so a result given before this call is still
             // returned. The token is registered only when a new source is created.
+            CancellationTokenRegistration registration = default;
             if (_passkeyEntryTCS == null)
             {
-                _passkeyEntryTCS = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
-                // SetCanceled throws if the source is already completed. The null check only
-                // covers the case where the field has already been cleared.
-                cancellationToken.Register(() => { _passkeyEntryTCS?.SetCanceled(); });
+                var tcs = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _passkeyEntryTCS = tcs;
+                // The callback cancels only the source created here and is released when this
+                // call ends.
+                registration = cancellationToken.Register(() => { tcs.TrySetCanceled(); });
             }
 
             try
@@ -61,16 +63,19 @@ namespace Syvonor.Communication.Base.SMP
             {
                 // Clearing the field here means a later PasskeyEntry returns false, not a result
                 // that nothing would read.
+                registration.Dispose();
                 _passkeyEntryTCS = null;
             }
         }
 
         public async Task<int> InvokePasskeyDisplayEventAsync(PasskeyDisplayEventArgs args, CancellationToken cancellationToken)
         {
+            CancellationTokenRegistration registration = default;
             if (_passkeyDisplayTCS == null)
             {
-                _passkeyDisplayTCS = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
-                cancellationToken.Register(() => { _passkeyDisplayTCS?.SetCanceled(); });
+                var tcs = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _passkeyDisplayTCS = tcs;
+                registration = cancellationToken.Register(() => { tcs.TrySetCanceled(); });
             }
 
             try
@@ -83,16 +88,19 @@ namespace Syvonor.Communication.Base.SMP
             }
             finally
             {
+                registration.Dispose();
                 _passkeyDisplayTCS = null;
             }
         }
 
         public async Task<bool> InvokePasskeyConfirmEventAsync(PasskeyConfirmEventArgs args, CancellationToken cancellationToken)
         {
+            CancellationTokenRegistration registration = default;
             if (_passkeyConfirmationTCS == null)
             {
-                _passkeyConfirmationTCS = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                cancellationToken.Register(() => { _passkeyConfirmationTCS?.SetCanceled(); });
+                var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _passkeyConfirmationTCS = tcs;
+                registration = cancellationToken.Register(() => { tcs.TrySetCanceled(); });
             }
 
             try
@@ -105,6 +113,7 @@ namespace Syvonor.Communication.Base.SMP
             }
             finally
             {
+                registration.Dispose();
                 _passkeyConfirmationTCS = null;
             }
         }
