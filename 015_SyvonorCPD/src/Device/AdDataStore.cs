@@ -91,6 +91,7 @@ namespace Syvonor.CPD.Device
                 AdDataExtended = new AdData();
                 Advertisement = AdvertisementTypes.None;
                 RSSI = 0;
+                _data = new byte[0];
                 return;
             }
             UpdateValues(report);
@@ -161,8 +162,6 @@ namespace Syvonor.CPD.Device
                              )
                          )
                          );
-
-                    _data = _data.Concat(report.Data).ToArray();
                 }
                 else
                 {
@@ -185,8 +184,6 @@ namespace Syvonor.CPD.Device
                                  )
                              )
                              );
-
-                    _data = _data.Concat(report.Data).ToArray();
                 }
                 else
                 {
