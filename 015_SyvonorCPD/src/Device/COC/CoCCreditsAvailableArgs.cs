@@ -17,13 +17,13 @@ namespace Syvonor.CPD.Device.COC
 	    /// Gets the credits added.
 	    /// </summary>
 	    /// <value>The credits added.</value>
-	    private int CreditsAdded { get; }
+	    public int CreditsAdded { get; }
 
 	    /// <summary>
 	    /// Gets the available credits.
 	    /// </summary>
 	    /// <value>The available credits.</value>
-	    private int AvailableCredits { get; }
+	    public int AvailableCredits { get; }
 
 		/// <summary>
 		/// Keeps the channel that produced the credit notice together with the new total and the
