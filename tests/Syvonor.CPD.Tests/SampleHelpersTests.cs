@@ -38,7 +38,7 @@ namespace Syvonor.CPD.Tests
             var identity = DeviceIdentity.CreateFromKnownValues(
                 Address.Parse("D0:11:22:33:44:01", AddressType.PublicDeviceAddress), 0x1234, Key(1), Key(20), Key(40).Take(8).ToArray(), null,
                 Address.Parse("C0:11:22:33:44:55", AddressType.RandomDeviceAddress), true, true, false, true,
-                LePrivacyMode.DevicePrivacyMode, ClientSupportedFeaturesOptions.NoFeatures, null);
+                LePrivacyMode.DevicePrivacyMode, ClientSupportedFeaturesOptions.RobustCaching, null);
             string blobFile = Path.Combine(_folder, "identity.bin"), xmlFile = Path.Combine(_folder, "identity.xml");
 
             DeviceIdentitySerialisation.SaveIdentityToFile(blobFile, identity);

@@ -386,6 +386,7 @@ namespace Syvonor.CPD.Device
 			_serviceChangedSubsciption = instance.ServiceChangedSubscription;
 			_bondingUsed = instance.BondingUsed;
 			_privacyMode = instance.PrivacyMode;
+			_clientSupportedFeaturesOptions = instance.ClientSupportedFeatures;
 			_databaseHash = instance.DatabaseHash;
 			_initialized = true;
 		}
@@ -416,6 +417,7 @@ namespace Syvonor.CPD.Device
 			_serviceChangedSubsciption = deviceIdentity.ServiceChangedSubscription;
 			_bondingUsed = deviceIdentity.BondingUsed;
 			_privacyMode = deviceIdentity.PrivacyMode;
+			_clientSupportedFeaturesOptions = deviceIdentity.ClientSupportedFeatures;
 			_databaseHash = deviceIdentity.DatabaseHash;
 			_initialized = true;
 		}
@@ -514,6 +516,7 @@ namespace Syvonor.CPD.Device
 			_serviceChangedSubsciption = deviceIdentity.ServiceChangedSubscription;
 			_bondingUsed = deviceIdentity.BondingUsed;
 			_privacyMode = deviceIdentity.PrivacyMode;
+			_clientSupportedFeaturesOptions = deviceIdentity.ClientSupportedFeatures;
 			_databaseHash = deviceIdentity.DatabaseHash;
 			_initialized = true;
 		}
@@ -720,7 +723,23 @@ namespace Syvonor.CPD.Device
 
 		private bool Equals(DeviceIdentity other)
 		{
-			return GetHashCode() == other.GetHashCode();
+			return GetHashCode() == other.GetHashCode()
+				&& Equals(_address, other._address)
+				&& Equals(_localAddress, other._localAddress)
+				&& SameBytes(_irk, other._irk)
+				&& SameBytes(_ltk, other._ltk)
+				&& SameBytes(_csrk, other._csrk)
+				&& SameBytes(_rand, other._rand)
+				&& _ediv == other._ediv
+				&& _bondingUsed == other._bondingUsed
+				&& Equals(_privacyMode, other._privacyMode)
+				&& Equals(_clientSupportedFeaturesOptions, other._clientSupportedFeaturesOptions)
+				&& _contentFlags == other._contentFlags;
+		}
+
+		private static bool SameBytes(byte[] a, byte[] b)
+		{
+			return a == null ? b == null : b != null && a.SequenceEqual(b);
 		}
 
 		public override bool Equals(object obj)
