@@ -571,7 +571,7 @@ namespace Syvonor.CPD.Device
             // The user handler runs on the thread pool and is not awaited, so the SMP event
             // returns at once. The continuation sends Pairing Failed if the handler leaves
             // IsPairingSupported false.
-            _ = Task.Run(async () => await EventHelpers.InvokeUserEventAsync(_bleDevice, nameof(OnSecurityRequest), handler, args, InvokeMethodAsync.DontWait, cancellationToken).ConfigureAwait(false),  cancellationToken)
+            _ = Task.Run(async () => await EventHelpers.InvokeUserEventAsync(_bleDevice, nameof(OnSecurityRequest), handler, args, InvokeMethodAsync.Run, cancellationToken).ConfigureAwait(false),  cancellationToken)
                .ContinueWith(async _ =>
                {
                   Logger.Debug("User OnSecurityRequest takes care of Bonding: {0}", args.IsPairingSupported);
