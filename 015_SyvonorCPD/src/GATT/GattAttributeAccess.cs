@@ -91,9 +91,11 @@ namespace Syvonor.CPD.GATT
 				ConnectionHandle connectionHandle = sub.Key;
 				SubscribeOptions opt = sub.Value;
 
-				// Throws if a subscription outlives its connection, which stops notifying the
-				// remaining subscribers.
-				var device = FindDevice(connectionHandle);
+				// A subscription that outlives its connection is skipped so the remaining
+				// subscribers are still notified.
+				var device = _deviceAccess.GetConnectedDevices().FirstOrDefault(d => d.ConnectionHandle == connectionHandle);
+				if (device == null)
+					continue;
 
 				if (opt == SubscribeOptions.Notify)
 				{
