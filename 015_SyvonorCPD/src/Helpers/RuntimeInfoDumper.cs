@@ -101,14 +101,14 @@ namespace Syvonor.CPD.Helpers
 		}
 
 		/// <summary>
-		/// The raw WMI numbers are passed as bytes to FormatBytes. The casts require the WMI values
-		/// to be boxed ulong.
+		/// The WMI numbers are in kilobytes and are converted to bytes for FormatBytes. The casts
+		/// require the WMI values to be boxed ulong.
 		/// </summary>
 		private static string GetMemoryInfo(IDictionary<string, object> cimOsInfo)
 		{
-			var totalMem = FormatBytes((ulong) cimOsInfo["TotalVisibleMemorySize"]);
-			var physicalMemFree = FormatBytes((ulong) cimOsInfo["FreePhysicalMemory"]);
-			var virtualMemFree = FormatBytes((ulong) cimOsInfo["FreeVirtualMemory"]);
+			var totalMem = FormatBytes((ulong) cimOsInfo["TotalVisibleMemorySize"] * 1024UL);
+			var physicalMemFree = FormatBytes((ulong) cimOsInfo["FreePhysicalMemory"] * 1024UL);
+			var virtualMemFree = FormatBytes((ulong) cimOsInfo["FreeVirtualMemory"] * 1024UL);
 			return $"{totalMem} Installed, {physicalMemFree} Physical Free, {virtualMemFree} Virtual Free";
 		}
 
