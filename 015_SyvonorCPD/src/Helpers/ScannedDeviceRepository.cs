@@ -122,7 +122,10 @@ namespace Syvonor.CPD.Helpers
 
 		public void RemoveItem(BleDevice device)
 		{
-			_scannedDevices.Remove(device.ActualAddress);
+			lock (_foundDeviceLock)
+			{
+				_scannedDevices.Remove(device.ActualAddress);
+			}
 		}
 
 		private void ClearDeviceList(IDictionary<Address, BleDevice> deviceList, bool disposeAll)
