@@ -120,21 +120,11 @@ namespace Syvonor.CPD
         {
             var cpdInstance = GetCpDeviceInstance();
 
-            if (cpdInstance != null)
+            // The status waits on the device only while it is still scanning. Any exception from
+            // the wait reaches the caller, and no reason is stored.
+            if (cpdInstance != null && cpdInstance.IsScanning)
             {
-                try
-                {
-                    // The status waits on the device only while it is still scanning. Any
-                    // exception from the wait is swallowed, and the stored reason is used instead.
-                    if (cpdInstance.IsScanning)
-                    {
-                        return await cpdInstance.WaitForScanAsync(cancellationToken).ConfigureAwait(false);
-                    }
-                }
-                catch (Exception)
-                {
-                    // Ignore
-                }
+                return await cpdInstance.WaitForScanAsync(cancellationToken).ConfigureAwait(false);
             }
 
             // If no reason was stored, this returns default(ScanStopReason).

@@ -76,6 +76,8 @@ namespace Syvonor.CPD.Tests
             _cpd.OnScanStopped += (s, e, ct) => { stopped.TrySetResult(e.Reason); return Task.CompletedTask; };
 
             ScanStatus status = await _cpd.StartScanningAsync(false, TimeSpan.FromMilliseconds(600));
+            // A cancelled wait ends only that wait; the scan's own stop reason comes later.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => status.WaitForScanAsync(new CancellationToken(true)));
 
             Assert.Equal(ScanStopReason.Timeout, await status.WaitForScanAsync(CancellationToken.None));
             Assert.Equal(ScanStopReason.Timeout, await Within(stopped.Task));
