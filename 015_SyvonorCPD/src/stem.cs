@@ -368,9 +368,8 @@ namespace Syvonor.CPD
 
         public async Task SetLedsOffAsync(CancellationToken cancellationToken)
         {
-            // This class turns the lights off with LedPattern.Off, while the other implementations
-            // use LedPattern.NoLight.
-            await SetLedsAsync(LedPattern.Off, LedPattern.Off, cancellationToken).ConfigureAwait(false);
+            // This class turns the lights off with LedPattern.NoLight, like the other implementations.
+            await SetLedsAsync(LedPattern.NoLight, LedPattern.NoLight, cancellationToken).ConfigureAwait(false);
         }
     }
 
