@@ -255,7 +255,7 @@ namespace Syvonor.Domain
 
         public override int GetHashCode()
         {
-            return base.GetHashCode() * 397 ^ (byte) AddressType;
+            return base.GetHashCode() * 397 ^ (IsPublicAddress ? 1 : 0) ^ (IsRandomAddress ? 2 : 0);
         }
 
         #region IComparable<Address> Members
