@@ -16,12 +16,7 @@ namespace Syvonor.Domain.DataTypes
                 throw new ArgumentNullException(nameof(rawData));
             }
 
-            // At least eight bytes are needed because the mask is read as one 64-bit value.
-            if (rawData.Length < 8)
-            {
-                throw new ArgumentException($"Must be at least {8} bytes", nameof(rawData));
-            }
-
+            // Shorter payloads are zero-padded to eight bytes because the mask is read as one 64-bit value.
             var paddedBytes = 8 - rawData.Length;
             if (paddedBytes <= 0)
             {
@@ -34,9 +29,9 @@ namespace Syvonor.Domain.DataTypes
                 RawData = rawData.Concat(new byte[paddedBytes]).ToArray();
             }
 
-            // Reads from the caller's array in host byte order; bytes beyond the eighth do not
+            // Reads from the stored array in host byte order; bytes beyond the eighth do not
             // reach the mask.
-            SupportedFeatures = (LeSupportedFeatures) BitConverter.ToUInt64(rawData, 0);
+            SupportedFeatures = (LeSupportedFeatures) BitConverter.ToUInt64(RawData.ToArray(), 0);
         }
 
         public LeSupportedFeaturesDataType(LeSupportedFeatures supportedFeatures) : base(DataFieldType.LESupportedFeatures)
