@@ -41,7 +41,7 @@ namespace Syvonor.Domain.DataTypes
             CompanyIdentifierCode = companyIdentifierCode;
             // Copied so that later changes to the caller's array do not alter this field.
             AdditionalData = additionalData.ToArray();
-            RawData = StructPack.Pack("Bb", CompanyIdentifierCode, AdditionalData);
+            RawData = StructPack.Pack("Hb", CompanyIdentifierCode, AdditionalData);
         }
 
         public override int GetHashCode()
