@@ -156,13 +156,14 @@ namespace Syvonor.HCI
             device.SetSlotInProgress = true;
             device.CurrentSlotIndex = slotIndex;
 
-            // SetSlotInProgress stays true after this call and is cleared only by OnCssSlotChange
-            // when the reported slot matches the requested one. If that event never arrives, later
-            // slot requests for this device are silently skipped.
+            // On success, SetSlotInProgress stays true after this call and is cleared only by
+            // OnCssSlotChange when the reported slot matches the requested one. If that event never
+            // arrives, later slot requests for this device are silently skipped.
             CssSlotChangeResponse response = await _hciLayer.SetConnectionSlotCSSAsync(device.ConnectionHandle, Convert.ToUInt16(slotIndex), cancellationToken).ConfigureAwait(false);
 
             if(response.Status == (byte)HciErrorCode.Success)
                 return;
+            device.SetSlotInProgress = false;
             if (response.Status == 0x3A)
                 throw new ControllerBusyException($"{nameof(IHciLayer.SetConnectionSlotCSSAsync)} failed. Controller busy.");
 
@@ -379,8 +380,9 @@ namespace Syvonor.HCI
                     }
                     else if (_currentNumberOfHighPriorityDevices == 1)
                     {
-                        // With no low devices left, high assignment starts again from slot 0.
-                        _currentHighPrioritySlotIndex = 0;
+                        // With no low devices left, high assignment starts again from the first
+                        // slot after the low block.
+                        _currentHighPrioritySlotIndex = _totalLowPrioritySlots;
                     }
                     else
                     {
