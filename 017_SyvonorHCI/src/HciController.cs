@@ -225,6 +225,10 @@ namespace Syvonor.HCI
 
             Task OnEncryptionChanged(object sender, EncryptionChangedEventArgs args, CancellationToken eventCancellationToken)
             {
+                if (args.ConnectionHandle != ConnectionHandle)
+                {
+                    return Task.CompletedTask;
+                }
                 ControllerLogDebug("Encryption-Changed received");
                 status = LeStartEncryptionStatusCode.EncryptionChangedEvent;
                 encryptionStatus = args.EncryptionStatus;
@@ -235,6 +239,10 @@ namespace Syvonor.HCI
 
             Task OnEncryptionKeyRefreshComplete(object sender, EncryptionKeyRefreshCompleteEventArgs args, CancellationToken eventCancellationToken)
             {
+                if (args.ConnectionHandle != ConnectionHandle)
+                {
+                    return Task.CompletedTask;
+                }
                 ControllerLogDebug("Encryption-Key-Refresh-Complete received");
                 status = LeStartEncryptionStatusCode.EncryptionKeyRefreshCompleteEvent;
                 encryptionStatus = (args.IsSuccess ? EncryptionStatus.Success : EncryptionStatus.Failed);
