@@ -1292,7 +1292,8 @@ namespace Syvonor.HCI
 
             // Only one slot change may be outstanding. While this flag is true,
             // EnsureCommandsAreAllowed rejects another VendorCssSetConnSlotCommand. The paths
-            // below clear it on a failed status, on the response and on a timeout.
+            // below clear it on a failed status, on the response, on a timeout and on any other
+            // exception.
             CssSetConnectionSlotInProgress = true;
             var cmd = StructPack.Pack("HBHH", CommandOpcode.VendorCssSetConnSlotCommand, (byte)0, connectionHandle.Value, slotIndex);
 
@@ -1300,7 +1301,16 @@ namespace Syvonor.HCI
             // missed.
             var responseWaiter = PrepareSecondaryResponse(CommandOpcode.VendorCssSetConnSlotCommand, connectionHandle.Value);
 
-            var statusResult = await SendHciCommandAsync<HciStatusResponse>(CommandOpcode.VendorCssSetConnSlotCommand, cmd, cancellationToken).ConfigureAwait(false);
+            SendResult<HciStatusResponse> statusResult;
+            try
+            {
+                statusResult = await SendHciCommandAsync<HciStatusResponse>(CommandOpcode.VendorCssSetConnSlotCommand, cmd, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                CssSetConnectionSlotInProgress = false;
+                throw;
+            }
 
             if (!statusResult.IsSuccess)
             {
@@ -1319,6 +1329,11 @@ namespace Syvonor.HCI
                 Logger.Warn("CssSlotChangeResponse: Timeout");
                 CssSetConnectionSlotInProgress = false;
                 ExceptionDispatchInfo.Capture(e).Throw();
+                throw;
+            }
+            catch
+            {
+                CssSetConnectionSlotInProgress = false;
                 throw;
             }
         }
