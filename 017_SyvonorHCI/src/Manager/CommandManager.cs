@@ -179,7 +179,7 @@ namespace Syvonor.HCI.Manager
          // delay is cancellable and throws when the token is cancelled.
          for (int retry = 0; retry < MAX_TRIES; retry++)
          {
-            if (failedException != null)
+            if (retry > 0)
             {
                Logger.Debug("Wait {0} ms before retrying", RETRY_DELAY_MS);
 
