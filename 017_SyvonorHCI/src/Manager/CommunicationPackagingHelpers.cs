@@ -61,7 +61,7 @@ namespace Syvonor.HCI.Manager
                     }
 
                 // Command Status
-                case HciEvent.CommandStatus when data.Length > 5:
+                case HciEvent.CommandStatus when data.Length > 6:
                     {
                         // 0x0F length(1) Status(1) NumHCI_CommandPackets(1) CommandOpcode(2)
                         var opcode = (ushort)((data[6] << 8) | data[5]);
