@@ -320,6 +320,11 @@ namespace Syvonor.HCI.Manager
             // from the shared collection pairs with the request this caller just sent.
             lock (_securityCommandLock)
             {
+                // Discards responses left over from earlier commands that timed out.
+                while (_securityManagerCommandResponses.TryTake(out _))
+                {
+                }
+
                 _senderThread.SendSecurityManagerCommand(command);
                 // Waits at most `timeout` for a response. Timeout.InfiniteTimeSpan waits without
                 // limit, and any other negative value makes TryTake throw
