@@ -1103,7 +1103,11 @@ namespace Syvonor.HCI.Manager.Event
                         // Subscribers are notified first. Then the pending
                         // VendorCssSetConnSlotCommand is signaled with a response decoded from the
                         // same data at offset 0.
-                        await OnCssSlotChange(this, eventArgs, cancellationToken).ConfigureAwait(false);
+                        var cssSlotChangeHandler = OnCssSlotChange;
+                        if (cssSlotChangeHandler != null)
+                        {
+                            await cssSlotChangeHandler(this, eventArgs, cancellationToken).ConfigureAwait(false);
+                        }
 
                         var commandComplete =
                           CssSlotChangeResponse.CreateFromData(vendorDataEventArgs.Data, 0, packetInfo);
