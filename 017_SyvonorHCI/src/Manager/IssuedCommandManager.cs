@@ -11,7 +11,7 @@ namespace Syvonor.HCI.Manager
 {
 	/// <summary>
 	/// Keeps one PendingCommandQueue per opcode; each queue holds one pending command per
-	/// connection handle. Only PrepareCommand takes the lock when touching the dictionary.
+	/// connection handle. Every access to the dictionary outside Dispose takes the lock.
 	/// </summary>
 	public sealed class IssuedCommandManager : IIssuedCommandManager, IDisposable
 	{
@@ -45,8 +45,12 @@ namespace Syvonor.HCI.Manager
 
 			CheckNotDisposed();
 
-			var exists = EnsureIssuedCommandExist(opcode);
-			var q = exists ? _issuedCommands[opcode] : null;
+			PendingCommandQueue q;
+			lock (_commandLock)
+			{
+				var exists = EnsureIssuedCommandExist(opcode);
+				q = exists ? _issuedCommands[opcode] : null;
+			}
 			if (q != null)
 			{
 				q.SignalCommandResponse(response);
@@ -86,10 +90,15 @@ namespace Syvonor.HCI.Manager
 		public void CancelCommand(CommandOpcode opcode, int connectionHandleValue, CommandResponseBase response)
 		{
 			CheckNotDisposed();
-			if (_issuedCommands.ContainsKey(opcode))
+			PendingCommandQueue q;
+			lock (_commandLock)
+			{
+				_issuedCommands.TryGetValue(opcode, out q);
+			}
+			if (q != null)
 			{
 				Logger.Debug("Cancelling pending command: {0}", opcode);
-				_issuedCommands[opcode].CancelPendingCommand(connectionHandleValue, response);
+				q.CancelPendingCommand(connectionHandleValue, response);
 			}
 		}
 
@@ -101,7 +110,13 @@ namespace Syvonor.HCI.Manager
 		{
 			CheckNotDisposed();
 
-			foreach (var issuedCommand in _issuedCommands)
+			List<KeyValuePair<CommandOpcode, PendingCommandQueue>> snapshot;
+			lock (_commandLock)
+			{
+				snapshot = new List<KeyValuePair<CommandOpcode, PendingCommandQueue>>(_issuedCommands);
+			}
+
+			foreach (var issuedCommand in snapshot)
 			{
 				issuedCommand.Value.CancelPendingCommand(connectionHandleValue,
 					() => new CommandStatusErrorResponse(issuedCommand.Key, hciErrorCode));
