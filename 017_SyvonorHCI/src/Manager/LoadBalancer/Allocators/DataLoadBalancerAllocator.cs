@@ -113,11 +113,12 @@ namespace Syvonor.HCI.Manager.LoadBalancer.Allocators
                     Logger.Debug("ReallocateBuffers: high prio conn: {0}, high prio buffs: {1}", idx, highPriority[idx]);
                 }
 
+                int remainingBuffers = numberOfBuffers - totalBuffersUsed;
                 for (int idx = 0; idx < highThroughputPriority.Length; idx++)
                 {
-                    // totalBuffersUsed grows inside this loop, so later entries divide a smaller
-                    // remainder. Example: 8 left for 2 entries gives 4, then floor(4/2) = 2.
-                    highThroughputPriority[idx] = (int)Math.Floor((numberOfBuffers - totalBuffersUsed) / ((double)highThroughputPriority.Length));
+                    // The remainder is taken once before this loop, so every entry gets an equal
+                    // share. Example: 8 left for 2 entries gives 4 each.
+                    highThroughputPriority[idx] = (int)Math.Floor(remainingBuffers / ((double)highThroughputPriority.Length));
                     totalBuffersUsed += highThroughputPriority[idx];
                     Logger.Debug("ReallocateBuffers: high prio conn: {0}, high prio buffs: {1}", idx, highThroughputPriority[idx]);
                 }
