@@ -192,9 +192,13 @@ namespace Syvonor.HCI.Manager.LoadBalancer
 
         public void FreeUpAllDataBuffers(ConnectionHandle connectionHandle)
         {
-            // Passes the whole pool size as delta. The connection's own count is then clamped to
-            // 0, but the global count is lowered by the full pool size.
-            FreeUpDataBuffer(connectionHandle, _maxDataBuffers, out bool _);
+            // Passes the connection's own in-use count as delta, so the global count is lowered
+            // only by the buffers this connection actually holds.
+            lock (_connectionsLock)
+            {
+                int buffersInUse = GetEntry(connectionHandle)?.BuffersInUse ?? 0;
+                FreeUpDataBuffer(connectionHandle, buffersInUse, out bool _);
+            }
         }
 
         public void AddDataToSend(DataToSend dataToSend)
