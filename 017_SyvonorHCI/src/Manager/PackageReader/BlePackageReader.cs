@@ -123,8 +123,8 @@ namespace Syvonor.HCI.Manager.PackageReader
 			if (dataLengthBuffer == null)
 				return;
 
-			// Only byte 2, the low byte of the length, is used as the read size.
-			byte dataLength = dataLengthBuffer[2];
+			// Bytes 2 and 3 hold the 16-bit little-endian data length used as the read size.
+			ushort dataLength = (ushort)(dataLengthBuffer[2] | (dataLengthBuffer[3] << 8));
 
 			ushort connectionHandleAndFlags = BitConverter.ToUInt16(dataLengthBuffer, 0);
 
