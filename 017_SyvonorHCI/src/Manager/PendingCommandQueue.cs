@@ -165,19 +165,25 @@ namespace Syvonor.HCI.Manager
 
 				try
 				{
-					foreach (var x in _pendingCommands.Values)
+					lock (_pendingLock)
 					{
-						x.Dispose();
-					}
+						foreach (var x in _pendingCommands.Values)
+						{
+							x.Dispose();
+						}
 
-					_pendingCommands.Clear();
+						_pendingCommands.Clear();
+					}
 				}
 				catch (Exception)
 				{
 					// Ignore
 				}
 
-				_pendingCommands.Clear();
+				lock (_pendingLock)
+				{
+					_pendingCommands.Clear();
+				}
 
 			}
 		}
