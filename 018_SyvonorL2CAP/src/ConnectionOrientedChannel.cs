@@ -138,11 +138,11 @@ namespace Syvonor.L2CAP
             // null.
             timeout ??= _settings.CoCSendTimeout;
 
-            _creditFlowEvent = new L2CapEvent();
-
             ApiLoggingHelpers.LogApiCall(Logger, $"SendAsync({data.Length} bytes, timeout: {timeout})");
 
             IList<byte[]> packets = _dataPartitioner.PartitionDataToSend(data);
+
+            _creditFlowEvent = new L2CapEvent();
 
             L2CapEvent evt = null;
 
@@ -218,7 +218,7 @@ namespace Syvonor.L2CAP
 
             // The first locked check rejects an overflow before anything is sent to the peer, so
             // the peer is never promised credits that cannot be recorded.
-            await _creditSendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await _creditReceiveLock.WaitAsync(cancellationToken).ConfigureAwait(false);
 
             try
             {
@@ -231,7 +231,7 @@ namespace Syvonor.L2CAP
             }
             finally
             {
-                _creditSendLock.Release();
+                _creditReceiveLock.Release();
             }
 
             try
@@ -248,7 +248,7 @@ namespace Syvonor.L2CAP
 
             // The total is recomputed under the lock because received packets may have used
             // credits while the request was in flight; the Min clamps rather than throws at 65535.
-            await _creditSendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            await _creditReceiveLock.WaitAsync(cancellationToken).ConfigureAwait(false);
 
             try
             {
@@ -258,7 +258,7 @@ namespace Syvonor.L2CAP
             }
             finally
             {
-                _creditSendLock.Release();
+                _creditReceiveLock.Release();
             }
         }
 
@@ -385,9 +385,15 @@ namespace Syvonor.L2CAP
             {
                 Logger.Trace("OnDataReceivedCallback: Auto-adding one credit");
 
-                lock (_creditReceiveLock)
+                await _creditReceiveLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+
+                try
                 {
                     Source.Credits++;
+                }
+                finally
+                {
+                    _creditReceiveLock.Release();
                 }
 
                 if (Source.Credits < _settings.AutoCreditsNotifyIsLessThanCredits)

@@ -191,6 +191,8 @@ namespace Syvonor.CPD.Tests
             byte[] sdu = Enumerable.Range(0, 500).Select(i => (byte)i).ToArray();
 
             ICoChannel channel = await peer.CreateCoChannelAsync(Psm, 512, 8, (e, ct) => { received.TrySetResult(e.Data); return Task.CompletedTask; });
+            // An SDU over the peer's MTU of 512 is refused and leaves the channel ready to send.
+            await Assert.ThrowsAsync<ConnectionOrientedChannelDataSizeException>(() => channel.WriteAsync(CancellationToken.None, new byte[513]));
             await channel.WriteAsync(CancellationToken.None, sdu);
 
             Assert.Equal(sdu, await Within(received.Task));
