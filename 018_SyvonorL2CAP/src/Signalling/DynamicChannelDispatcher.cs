@@ -21,7 +21,7 @@ namespace Syvonor.L2CAP.Signalling
   {
     private readonly ConcurrentDictionary<int, List<QueuedPackage>> _queuedPackages;
     /// <summary>
-    /// Read and written outside _queueLock.
+    /// Read and written under _queueLock.
     /// </summary>
     private readonly HashSet<int> _activatedChannels;
 
@@ -67,20 +67,27 @@ namespace Syvonor.L2CAP.Signalling
 
       List<QueuedPackage> packets = null;
 
-      _activatedChannels.Add(hash);
-
       lock (_queueLock)
       {
-        if (_queuedPackages.TryRemove(hash, out var l))
+        _activatedChannels.Add(hash);
+      }
+
+      while (true)
+      {
+        lock (_queueLock)
         {
+          if (!_queuedPackages.TryGetValue(hash, out var l) || l.Count == 0)
+          {
+            _queuedPackages.TryRemove(hash, out _);
+            break;
+          }
+
           // Copied under the lock; dispatch then runs outside the lock, so handlers can call back
           // into this class.
           packets = l.ToList();
+          l.Clear();
         }
-      }
 
-      if (packets != null)
-      {
         foreach (var packet in packets)
         {
           await DispatchPacketAsync(packet, cancellationToken).ConfigureAwait(false);
