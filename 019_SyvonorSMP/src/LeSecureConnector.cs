@@ -630,7 +630,7 @@ namespace Syvonor.SMP
         {
             // The max bit count is calculated based on the number of digits in the max 
             // passkey num. i.e. 999999 is the max passkey and this has 6 digits so the max bit count will be 20
-            var numDigits = passkey.ToString().Length;
+            var numDigits = 999999.ToString().Length;
             var maxExchangesVal = (int)Math.Pow(10, numDigits) - 1;
             var numBits = 0;
             for (var i = maxExchangesVal; i > 0; i >>= 1) { numBits++; }
