@@ -135,7 +135,15 @@ namespace Syvonor.SMP
                     throw;
                 }
 
-                await _l2CapChannel.SendAsync(connectionHandle, packet, wfr.SendCompleteIl2CapEvent, false, -1, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await _l2CapChannel.SendAsync(connectionHandle, packet, wfr.SendCompleteIl2CapEvent, false, -1, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    FindRemoveWaitResponse(responseOpcode, connectionHandle);
+                    throw;
+                }
 
                 try
                 {
@@ -155,10 +163,10 @@ namespace Syvonor.SMP
                 catch (Exception e)
                 {
                     Logger.Error(e, "Exception waiting for command: {0}", responseOpcode);
-                    // On timeout the incoming path never removed the waiter, so it is taken out
-                    // here. Otherwise a late reply, or the next command with the same opcode,
-                    // would match this dead wait.
-                    if (e is L2CapWaitTimeoutException)
+                    // On timeout or cancellation the incoming path never removed the waiter, so it
+                    // is taken out here. Otherwise a late reply, or the next command with the same
+                    // opcode, would match this dead wait.
+                    if (e is L2CapWaitTimeoutException || e is OperationCanceledException)
                     {
                         Logger.Debug("SMP Timeout. Removing wfr manually");
                         WaitForL2CapResponse tt = FindRemoveWaitResponse(responseOpcode, connectionHandle);
@@ -471,11 +479,11 @@ namespace Syvonor.SMP
             }
             catch (SmpErrorResponseException se)
             {
-                wfr.SignalCompleted(new SmpResponseError(se, se.ErrorCode));
+                wfr?.SignalCompleted(new SmpResponseError(se, se.ErrorCode));
             }
             catch (Exception e)
             {
-                wfr.SignalCompleted(new SmpResponseError(e, SmpErrorCode.Success));
+                wfr?.SignalCompleted(new SmpResponseError(e, SmpErrorCode.Success));
             }
         }
 
