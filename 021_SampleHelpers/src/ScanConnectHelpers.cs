@@ -19,8 +19,8 @@ namespace SampleHelpers
     {
         private static readonly TimeSpan DefaultScanTimeOut = TimeSpan.FromMinutes(1);
         /// <summary>
-        /// Shared across calls to ScanForDeviceAsync so that polls skip devices already checked; it
-        /// is reset to zero only when a match is found.
+        /// Shared across polls within a ScanForDeviceAsync call so that polls skip devices already
+        /// checked; it is reset to zero when each scan starts and when a match is found.
         /// </summary>
         private static int scannedDevicesCounter = 0;
 
@@ -126,7 +126,7 @@ namespace SampleHelpers
 
                 // Stops when the last offered device has just been taken, so no empty menu is
                 // shown.
-                var listNowEmpty = devices.Count >= devicesAvailable.Count + 1;
+                var listNowEmpty = devicesAvailable.Count <= 1;
                 if (listNowEmpty || devices.Count >= maxDevices) break;
 
             } while (SimpleMenu.GetYesNo($"{devices.Count} device(s) added.\nAdd another device to the test ?"));
@@ -261,6 +261,7 @@ namespace SampleHelpers
             cpd.OnScannedDevicesUpdates += OnDeviceFound;
 
             IBleDevice device = null;
+            scannedDevicesCounter = 0;
             await cpd.StartScanningAsync(true, timeout, cancellationToken);
 
             var waitPeriods = timeout.TotalMilliseconds / 200.0;

@@ -64,6 +64,9 @@ namespace Syvonor.CPD.Tests
             using (var cpd = new CPDevice((await enumerator.EnumerateDevicesAsync(CancellationToken.None))[0]))
             {
                 await cpd.InitializeAsync();
+                // A scan that finds no match leaves the next scan to look at every device again.
+                Assert.Null(await ScanConnectHelpers.ScanForDeviceAsync(cpd, TimeSpan.FromSeconds(1), "Right aid"));
+                Assert.True(SpinWait.SpinUntil(() => !cpd.IsScanning, 5000));
                 var device = await ScanConnectHelpers.ScanForDeviceAsync(cpd, TimeSpan.FromSeconds(5), "Left aid");
                 await ScanConnectHelpers.ConnectWithDefaultParametersAsync(device);
                 await device.DiscoverFullDatabaseAsync();
