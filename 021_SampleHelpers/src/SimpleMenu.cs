@@ -149,7 +149,7 @@ namespace SampleHelpers
                     // The result is zero-based, so '1' gives 0 and max is compared with that
                     // zero-based value.
                     int choice = kbdKey.KeyChar - '1';
-                    if (choice <= max)
+                    if (choice >= 0 && choice <= max)
                     {
                         Console.WriteLine();
                         return choice;
