@@ -140,9 +140,9 @@ namespace Syvonor.L2CAP.Signalling.Handlers
                 Logger.Debug("User has overwritten L2CAP Signalling requested parameters. Modified values:\r\n\t{0}", eventArgs2);
             }
 
-            // Cancel is read from the original args, not from the returned ones, so a cancel
-            // counts only when set on the object passed to the application.
-            if (eventArgs.Cancel)
+            // Cancel is read from the original args and from the returned ones. Either one can
+            // cancel the update.
+            if (eventArgs.Cancel || eventArgs2.Cancel)
             {
                 Logger.Debug("L2CAP Signalling user handler choose to cancel Update Request. Sending Reject!");
                 await SendUpdateRejectAsync(connectionHandle, remoteIdentifier, cancellationToken).ConfigureAwait(false);
