@@ -70,8 +70,8 @@ public class LeConnectionUpdateResponse : CommandResponseBase
 
 	public static LeConnectionUpdateResponse CreateFromData(byte[] data, int index, IncomingPacketInfo packetInfo)
 	{
-		// Layout: status byte, one skipped byte, a 16-bit handle wrapped as ConnectionHandle, then
-		// interval, latency and timeout as 16-bit values.
+		// Layout: status byte, a 16-bit handle wrapped as ConnectionHandle (x), then interval,
+		// latency and timeout as 16-bit values.
 		LeConnectionUpdateResponse result = StructPack.Unpack<LeConnectionUpdateResponse>("Bx(H)HHH", data, index, typeof(ConnectionHandle));
 		result.PacketInfo = packetInfo;
 		return result;

@@ -124,8 +124,8 @@ public class LeCreateConnectionResponse : CommandResponseBase
 		}
 		else
 		{
-			// Layout: status, skipped byte, 16-bit handle, role and address type bytes, 6-byte
-			// peer address, interval, latency, timeout, clock accuracy.
+			// Layout: status, 16-bit handle, role and address type bytes, 6-byte peer address,
+			// interval, latency, timeout, clock accuracy; each x builds the next listed type.
 			leCreateConnectionResponse = StructPack.Unpack<LeCreateConnectionResponse>("Bx(H)xx(x6b)HHHx", data, index, typeof(ConnectionHandle), typeof(Role), typeof(Address), typeof(Syvonor.Domain.AddressType), typeof(ClockAccuracy));
 			// The peer address bytes arrive in reverse order and are reversed once here; reversing
 			// again elsewhere would flip them back.

@@ -34,7 +34,7 @@ public class LeReadChannelMapResponse : CommandResponseBase
 
 	public static LeReadChannelMapResponse CreateFromData(byte[] data, int index, IncomingPacketInfo packetInfo)
 	{
-		// Layout: status, skipped byte, 16-bit handle, then the 5 map bytes.
+		// Layout: status, 16-bit handle (x builds the ConnectionHandle), then the 5 map bytes.
 		LeReadChannelMapResponse result = StructPack.Unpack<LeReadChannelMapResponse>("Bx(H)5b", data, index, typeof(ConnectionHandle));
 		result.PacketInfo = packetInfo;
 		return result;
