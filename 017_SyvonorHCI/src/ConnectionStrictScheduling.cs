@@ -125,7 +125,7 @@ namespace Syvonor.HCI
                 return;
             // Status 0x3A becomes ControllerBusyException; AddCssDeviceAsync catches that
             // exception and treats it as the device already sitting on the slot.
-            if (response.Status == 0x3A)
+            if (response.Status == (byte)HciErrorCode.ControllerBusy)
                 throw new ControllerBusyException($"{nameof(IHciLayer.SetNextSlotCSSAsync)} failed. Controller busy.");
 
             throw new Exception($"{nameof(IHciLayer.SetNextSlotCSSAsync)} failed. Result status: {response.Status.ToString("x2")}, {Enum.GetName(typeof(Syvonor.Core.Domain.HciErrorCode), response.Status)}");
@@ -164,7 +164,7 @@ namespace Syvonor.HCI
             if(response.Status == (byte)HciErrorCode.Success)
                 return;
             device.SetSlotInProgress = false;
-            if (response.Status == 0x3A)
+            if (response.Status == (byte)HciErrorCode.ControllerBusy)
                 throw new ControllerBusyException($"{nameof(IHciLayer.SetConnectionSlotCSSAsync)} failed. Controller busy.");
 
             throw new Exception($"{nameof(IHciLayer.SetConnectionSlotCSSAsync)} failed. Result status: {response.Status.ToString("x2")}, {Enum.GetName(typeof(Syvonor.Core.Domain.HciErrorCode), response.Status)}");

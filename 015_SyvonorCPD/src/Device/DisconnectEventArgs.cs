@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using Syvonor.Core.Domain;
 
 namespace Syvonor.CPD.Device
 {
@@ -11,7 +12,7 @@ namespace Syvonor.CPD.Device
         /// <summary>
         /// Reason code 0x16 marks a disconnect that the local host started.
         /// </summary>
-        public bool   TerminatedByLocalHost => Reason == 0x16;
+        public bool   TerminatedByLocalHost => Reason == (byte)HciErrorCode.ConnectionTerminatedByLocalHost;
         public string Address               { get; }
 
         /// <summary>

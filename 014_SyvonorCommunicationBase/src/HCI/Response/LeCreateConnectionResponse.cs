@@ -26,7 +26,7 @@ public class LeCreateConnectionResponse : CommandResponseBase
 	/// <summary>
 	/// Status 2 is treated as a cancelled attempt, not an ordinary failure.
 	/// </summary>
-	public bool WasCanceled => base.Status == 2;
+	public bool WasCanceled => base.Status == (byte)HciErrorCode.UnknownConnectionIdentifier;
 
 	public ConnectFailPhase ConnectFailPhase { get; private set; }
 
