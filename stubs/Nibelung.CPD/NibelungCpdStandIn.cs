@@ -1,10 +1,10 @@
 // STAND-IN for Nibelung.CPD, the older CPD-1 (NoahLINK Wireless) library with a synchronous API
-// that 001_CPDDowngrader (NoahD) and 003_NoahlinkWirelessFirmwareUpgrader call. Its code is not
-// here, so this file holds only the members those two call. A dongle is a "*.dongle" file in the
-// folder named by the CPD_STANDIN environment variable (key=value lines: kind, serial, pic, nrf,
-// model, fcc, ic, ...). Versions, serial and electronic label are read from that file; an update
-// reads the version from the .upd manifest and writes it back into the file as the new PIC and
-// NRF versions.
+// that NoahD (src/CPD.Downgrader) and the Upgrader (src/Noahlink_Wireless_Firmware_Upgrader) call.
+// Its code is not here, so this file holds only the members those two call. A dongle is a
+// "*.dongle" file in the folder named by the CPD_STANDIN environment variable (key=value lines:
+// kind, serial, pic, nrf, model, fcc, ic, ...). Versions, serial and electronic label are read from
+// that file; an update reads the version from the .upd manifest and writes it back into the file as
+// the new PIC and NRF versions.
 
 using System;
 using System.Collections.Generic;

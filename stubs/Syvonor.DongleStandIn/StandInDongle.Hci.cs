@@ -1,12 +1,13 @@
-// STAND-IN for the dongle's BLE controller (the NRF) as 014/017 talk to it over HCI: commands
-// [01][opcode LE16][length][parameters] are answered with Command Complete (0x0E) or Command Status
-// (0x0F) events carrying one command credit; LE events come as LE Meta (0x3E) events, filtered by the
-// event masks the host set. It answers the start-up commands of HciLayer.InitializeAsync, the
-// supported-commands bit map, white and resolving lists, the vendor commands, and scanning: each
-// "*.peer" file beside the dongle's file is a peripheral in range and is reported in Extended
-// Advertising Reports (legacy ADV_IND, plus SCAN_RSP on an active scan) until the scan duration ends
-// with a Scan Timeout event. Peer file keys used here: name, address, addresstype, and the stand-in's
-// own rssi, txpower, interval (advertising interval in ms). Dongle file key: address (BD_ADDR).
+// STAND-IN for the dongle's BLE controller (the NRF) as Syvonor.Communication.Base and Syvonor.HCI
+// talk to it over HCI: commands [01][opcode LE16][length][parameters] are answered with Command
+// Complete (0x0E) or Command Status (0x0F) events carrying one command credit; LE events come as LE
+// Meta (0x3E) events, filtered by the event masks the host set. It answers the start-up commands of
+// HciLayer.InitializeAsync, the supported-commands bit map, white and resolving lists, the vendor
+// commands, and scanning: each "*.peer" file beside the dongle's file is a peripheral in range and
+// is reported in Extended Advertising Reports (legacy ADV_IND, plus SCAN_RSP on an active scan)
+// until the scan duration ends with a Scan Timeout event. Peer file keys used here: name, address,
+// addresstype, and the stand-in's own rssi, txpower, interval (advertising interval in ms). Dongle
+// file key: address (BD_ADDR).
 
 using System;
 using System.Collections.Generic;

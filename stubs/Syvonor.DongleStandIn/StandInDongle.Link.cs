@@ -1,22 +1,22 @@
-// STAND-IN for the dongle's BLE controller (the NRF) once it connects, as 017's ConnectManager,
-// HciLayer and HciController and 014's response classes talk to it: LE Extended Create Connection
-// (Command Status, then LE Enhanced Connection Complete once the addressed or white-listed "*.peer"
-// is in range, after its advertising interval), Create Connection Cancel (Complete, then Enhanced
-// Connection Complete with status 0x02), Read Remote Version Information (event 0x0C), Disconnect
-// (Disconnection Complete with 0x16), Connection Update (LE Meta 0x03), Set PHY (LE Meta 0x0C) and
-// Read PHY, LE Set Data Length, the vendor 0xFD08 and, after connecting, the host's default data
-// length (LE Meta 0x07 when the lengths change), Read RSSI, Read Transmit Power Level, LE Read
-// Remote Features, LE Read Channel Map, and LE Start Encryption: Encryption Change (Key Refresh
-// Complete on an encrypted link) when the LTK is the one the peer holds (StandInDongle.Smp.cs),
-// status 0x06 when the peer has none, the link dropped with MIC Failure 0x3D when it holds another.
-// ACL data goes both ways: each packet from the host is answered with Number Of Completed Packets
-// and its PDUs are reassembled for the peer (StandInDongle.Peer.cs); the peer's PDUs come back in
-// ACL packets no longer than the link's receive data length (27..251, within the 255 bytes the
-// reader takes). Events and the peer's PDUs come one or more connection intervals (at most 50 ms
-// each) after what caused them, in order per link, from a timer; a peer whose file is removed drops
-// its link with Connection Timeout 0x08 after the supervision timeout (at most 1 s). Peer file keys
-// used here: version, company, subversion (Read Remote Version), datalength (27..251, default 251),
-// phy2m (1|0, default 1).
+// STAND-IN for the dongle's BLE controller (the NRF) once it connects, as Syvonor.HCI's
+// ConnectManager, HciLayer and HciController and Syvonor.Communication.Base's response classes talk
+// to it: LE Extended Create Connection (Command Status, then LE Enhanced Connection Complete once
+// the addressed or white-listed "*.peer" is in range, after its advertising interval), Create
+// Connection Cancel (Complete, then Enhanced Connection Complete with status 0x02), Read Remote
+// Version Information (event 0x0C), Disconnect (Disconnection Complete with 0x16), Connection
+// Update (LE Meta 0x03), Set PHY (LE Meta 0x0C) and Read PHY, LE Set Data Length, the vendor 0xFD08
+// and, after connecting, the host's default data length (LE Meta 0x07 when the lengths change),
+// Read RSSI, Read Transmit Power Level, LE Read Remote Features, LE Read Channel Map, and LE Start
+// Encryption: Encryption Change (Key Refresh Complete on an encrypted link) when the LTK is the one
+// the peer holds (StandInDongle.Smp.cs), status 0x06 when the peer has none, the link dropped with
+// MIC Failure 0x3D when it holds another. ACL data goes both ways: each packet from the host is
+// answered with Number Of Completed Packets and its PDUs are reassembled for the peer
+// (StandInDongle.Peer.cs); the peer's PDUs come back in ACL packets no longer than the link's
+// receive data length (27..251). Events and the peer's PDUs come one or more connection intervals
+// (at most 50 ms each) after what caused them, in order per link, from a timer; a peer whose file
+// is removed drops its link with Connection Timeout 0x08 after the supervision timeout (at most 1
+// s). Peer file keys used here: version, company, subversion (Read Remote Version), datalength
+// (27..251, default 251), phy2m (1|0, default 1).
 
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 // STAND-IN for the host stack of a BLE peripheral in range (the hearing device), over one
-// connection as the dongle's host code (018 L2CAP, 010/014 ATT, 009 GATT, 004 GAP) talks to it:
+// connection as the dongle's host code (Syvonor.L2CAP, Syvonor.ATT and Syvonor.Communication.Base's
+// ATT, Syvonor.GATT, Syvonor.GAP) talks to it:
 // - L2CAP: basic frames on ATT (4), signalling (5), SMP (6, StandInDongle.Smp.cs) and the LE
 //   credit-based channels. Signalling answers LE Credit Based Connection Request (0x14 -> 0x15, same
 //   identifier; only the peer's PSM, key "psm", is accepted: MTU 512, MPS 247, 8 credits), LE Flow

@@ -1,9 +1,10 @@
-// STAND-IN for the dongle's PIC as 008's AirLinkProtocol talks to it (soft reset, NRF reboot, PIC /
-// hardware / NRF versions, configuration, PIC flash reads of the serial number and electronic label,
-// LEDs) and for the NRF firmware-update commands of 020's BleControllerImpl (flash read, write and
-// erase, properties, mark pending, reboot, confirm). A request is [opcode ...]; the answer is
-// [opcode][01 ACK | 00 NACK][length][data...]. Dongle file keys used here: pic, nrf, hw, serial,
-// model, fcc, ic, confirmed, and the stand-in's own leds, pending, previous, flash<area>.
+// STAND-IN for the dongle's PIC as Syvonor.NoahLink's AirLinkProtocol talks to it (soft reset, NRF
+// reboot, PIC / hardware / NRF versions, configuration, PIC flash reads of the serial number and
+// electronic label, LEDs) and for the NRF firmware-update commands of Syvonor.Updater's
+// BleControllerImpl (flash read, write and erase, properties, mark pending, reboot, confirm). A
+// request is [opcode ...]; the answer is [opcode][01 ACK | 00 NACK][length][data...]. Dongle file
+// keys used here: pic, nrf, hw, serial, model, fcc, ic, confirmed, and the stand-in's own leds,
+// pending, previous, flash<area>.
 
 using System;
 using System.Collections.Generic;

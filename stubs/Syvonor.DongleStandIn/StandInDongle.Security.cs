@@ -1,17 +1,17 @@
-// STAND-IN for the dongle's security module as 012's NLWSMMapper talks to it through
-// ICommunicator.SendSecurityManagerCommand. Packets are [16][length LE16][payload]; a request payload
-// is [function LE16][argument length LE16][arguments], the answer [call id LE16 (the function)]
-// [result LE16 = 0][data], an error answer the header alone with the status (NLWSMRetStatus) negated.
-// Functions: 1 firmware version, 2 installed certificates, 3 certificate, 4 RSA-2048 decrypt, 5 ECC
-// P-256 sign, 6 check unlock code. The module holds the device-specific RSA (id 1) and ECC (id 2)
-// keys, made on first use and kept in the dongle file (smrsa: PKCS#8 base64, smecc: private scalar
-// hex; smversion: firmware major.minor, 1.0 when absent); the HCP certificates (3, 4) are not
-// installed, and the unlock-code check always refuses (it is a licence-like check).
-// Certificates are self-signed: [version 1][type 1 device-specific][signature type][0]
-// [payload size LE16][signature][payload = serial LE32 (dongle serial mod 2^32), key type, public key]
-// with ECDSA-SHA256 (r||s) over the ECC payload and RSASSA-PKCS1-v1_5-SHA256 over the RSA payload
-// (modulus big-endian, exponent 65537). RSA decrypt takes RSA-OAEP-SHA256 (MGF1-SHA256) of
-// [MAC key 16][data 174] and answers [HMAC-SHA256(MAC key, data) 32][data 174].
+// STAND-IN for the dongle's security module as Privevex.NLWSMAPI's NLWSMMapper talks to it through
+// ICommunicator.SendSecurityManagerCommand. Packets are [16][length LE16][payload]; a request
+// payload is [function LE16][argument length LE16][arguments], the answer [call id LE16 (the
+// function)] [result LE16 = 0][data], an error answer the header alone with the status
+// (NLWSMRetStatus) negated. Functions: 1 firmware version, 2 installed certificates, 3 certificate,
+// 4 RSA-2048 decrypt, 5 ECC P-256 sign, 6 check unlock code. The module holds the device-specific
+// RSA (id 1) and ECC (id 2) keys, made on first use and kept in the dongle file (smrsa: PKCS#8
+// base64, smecc: private scalar hex; smversion: firmware major.minor, 1.0 when absent); the HCP
+// certificates (3, 4) are not installed, and the unlock-code check always refuses (it is a
+// licence-like check). Certificates are self-signed: [version 1][type 1 device-specific][signature
+// type][0] [payload size LE16][signature][payload = serial LE32 (dongle serial mod 2^32), key type,
+// public key] with ECDSA-SHA256 (r||s) over the ECC payload and RSASSA-PKCS1-v1_5-SHA256 over the
+// RSA payload (modulus big-endian, exponent 65537). RSA decrypt takes RSA-OAEP-SHA256 (MGF1-SHA256)
+// of [MAC key 16][data 174] and answers [HMAC-SHA256(MAC key, data) 32][data 174].
 
 using System;
 using System.Linq;

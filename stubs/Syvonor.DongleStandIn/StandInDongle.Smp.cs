@@ -1,15 +1,15 @@
-// STAND-IN for the Security Manager of a BLE peripheral in range, the responder to 019's
+// STAND-IN for the Security Manager of a BLE peripheral in range, the responder to Syvonor.SMP's
 // SmpController on L2CAP CID 6: Pairing Response within the request (key size the smaller of the
 // two, keys to distribute the requested ones within EncKey and IdKey, bonding when both ask), then
 // Secure Connections (Public Key on P-256, for Just Works and Numeric Comparison the peer's Confirm
-// unsolicited after it, passkey entry bit by bit, DHKey Check with f5/f6) or legacy pairing (Confirm
-// and Random checked with c1, STK from s1), the method chosen from both I/O capabilities and MITM
-// flags as the Core spec tables say. Once the controller has encrypted the link with the key the
-// pairing made (StandInDongle.Link.cs), the peer distributes its keys first: legacy Encryption
-// Information and Master Identification (a new random LTK, EDIV, Rand), then Identity Information
-// and Identity Address Information. Crypto is real (BouncyCastle AES, AES-CMAC, P-256).
-// Peer file keys: io (0 DisplayOnly, 1 DisplayYesNo, 2 KeyboardOnly, 3 NoInputNoOutput (default),
-// 4 KeyboardDisplay), mitm (1|0, default 0), sc (1|0, default 1), keysize (7..16, default 16),
+// unsolicited after it, passkey entry bit by bit, DHKey Check with f5/f6) or legacy pairing
+// (Confirm and Random checked with c1, STK from s1), the method chosen from both I/O capabilities
+// and MITM flags as the Core spec tables say. Once the controller has encrypted the link with the
+// key the pairing made (StandInDongle.Link.cs), the peer distributes its keys first: legacy
+// Encryption Information and Master Identification (a new random LTK, EDIV, Rand), then Identity
+// Information and Identity Address Information. Crypto is real (BouncyCastle AES, AES-CMAC, P-256).
+// Peer file keys: io (0 DisplayOnly, 1 DisplayYesNo, 2 KeyboardOnly, 3 NoInputNoOutput (default), 4
+// KeyboardDisplay), mitm (1|0, default 0), sc (1|0, default 1), keysize (7..16, default 16),
 // passkey (the 6 digits the peer shows or is given; made and kept when a passkey method needs one);
 // written by the peer: irk (its identity resolving key, made once), compare (the number it shows
 // for Numeric Comparison), and with bonding bond.ltk, bond.ediv, bond.rand (the key the host must

@@ -1,5 +1,5 @@
 /*
- * STAND-IN for user32.dll, for the NoahLinkWirelessUpgrader (003) under Mono on Linux: only the
+ * STAND-IN for user32.dll, for the NoahLinkWirelessUpgrader under Mono on Linux: only the
  * four functions it imports (NativeMethods and the main form's device notification). Mono's
  * Windows Forms draws its windows without user32, so there are no user32 windows here: a
  * broadcast reaches nobody and a message posted to a single window finds none. The build compiles

@@ -12,8 +12,8 @@ using Xunit;
 namespace Syvonor.CPD.Tests
 {
     /// <summary>
-    /// CPD-2 dongles through 015's public API on stand-in dongles: enumeration and device info, LEDs,
-    /// and firmware updates from .img files (020's updater). The calls the Upgrader blocks on from its
+    /// CPD-2 dongles through Syvonor.CPD's public API on stand-in dongles: enumeration and device info, LEDs,
+    /// and firmware updates from .img files (Syvonor.Updater). The calls the Upgrader blocks on from its
     /// window thread start here under a context nothing pumps, so an await that needs it fails the test.
     /// </summary>
     public class CpdDongleTests : IDisposable
