@@ -793,6 +793,7 @@ namespace Noahlink_Wireless_Firmware_Upgrader
                                 catch (Exception exsilent)
                                 {
                                     AppLogger.ErrorFormat("NoahLinkWirelessUpgraderMainForm.btnUpgrade_Click: {0} message ", exsilent.Message);
+                                    cachedError = exsilent.Message;
                                 }
                             }
                             else

@@ -32,17 +32,26 @@ namespace Syvonor.Communication
                 if (!controller.Hci.StopReader())
                     throw new InvalidOperationException("Failed to shutdown reader thread");
 
-                // The device is initialized and the read buffer flushed after the reader stops, so
-                // no one else consumes the bytes this produces.
-                controller.AirLink.Device.Initialize();
-                // The reader drops a packet's padding only when it starts the next packet, so a
-                // stopped reader can leave the rest of a transfer buffered.
-                controller.AirLink.Device.ResetReadBuffer();
+                try
+                {
+                    // The device is initialized and the read buffer flushed after the reader stops,
+                    // so no one else consumes the bytes this produces.
+                    controller.AirLink.Device.Initialize();
+                    // The reader drops a packet's padding only when it starts the next packet, so
+                    // a stopped reader can leave the rest of a transfer buffered.
+                    controller.AirLink.Device.ResetReadBuffer();
 
-                //Clear any Init Commands
-                controller.AirLink.AirLinkReadFlushBuffer();
+                    //Clear any Init Commands
+                    controller.AirLink.AirLinkReadFlushBuffer();
+                }
+                catch
+                {
+                    // No Dispose follows a constructor that throws, so the reader is started again
+                    // here.
+                    controller.Hci.StartReader();
+                    throw;
+                }
 
-                // Stored last, so a throw above leaves nothing to restart on Dispose.
                 _hciLayer = controller.Hci;
             }
             else

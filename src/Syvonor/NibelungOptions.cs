@@ -259,8 +259,8 @@ namespace Syvonor
             return this._specificCommandCompletedTimeOut.TryGetValue(opcode, out TimeSpan timeout) ? timeout
                                                                                                    : this.HciCommandResponseTimeout;
         }
-        private readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandStatusTimeOut;
-        private readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandCompletedTimeOut;
+        internal readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandStatusTimeOut;
+        internal readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandCompletedTimeOut;
 
         /// <summary>
         /// Returns whether the selected feature set is supported.

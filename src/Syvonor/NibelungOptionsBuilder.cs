@@ -14,8 +14,8 @@ namespace Syvonor
     public class NibelungOptionsBuilder
     {
         /// <summary>
-        /// Unlike the scalar fields, these maps start empty and are not copied from the source
-        /// options, so per-command timeouts from those options are not carried into the builder.
+        /// Copied from the source options, so per-command timeouts from those options are carried
+        /// into the builder.
         /// </summary>
         private readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandStatusTimeOut;
         private readonly Dictionary<CommandOpcode, TimeSpan> _specificCommandCompletedTimeOut;
@@ -48,8 +48,8 @@ namespace Syvonor
             this._numberOfHighPriorityBuffers = options.NumberOfHighPriorityBuffers;
             this._numberOfLowPriorityBuffers = options.NumberOfLowPriorityBuffers;
 
-            this._specificCommandStatusTimeOut = new Dictionary<CommandOpcode, TimeSpan>();
-            this._specificCommandCompletedTimeOut = new Dictionary<CommandOpcode, TimeSpan>();
+            this._specificCommandStatusTimeOut = new Dictionary<CommandOpcode, TimeSpan>(options._specificCommandStatusTimeOut);
+            this._specificCommandCompletedTimeOut = new Dictionary<CommandOpcode, TimeSpan>(options._specificCommandCompletedTimeOut);
         }
 
         private FeatureFlags _featureFlags;

@@ -138,6 +138,8 @@ namespace Syvonor.CPD.Tests
             };
 
             Assert.Equal(247, await peer.NegotiateMTUAsync(247));
+            // A primary discovery first leaves the full discovery still to be done.
+            await peer.DiscoverPrimaryServicesAsync();
             ServiceCollection services = await peer.DiscoverFullDatabaseAsync();
             CharacteristicsCollection characteristics = services[Service].Characteristics;
             ICharacteristic value = characteristics[Uuid(0xA001)], status = characteristics[Uuid(0xA002)], longValue = characteristics[Uuid(0xA003)];
@@ -146,6 +148,9 @@ namespace Syvonor.CPD.Tests
             byte[] reversed = Enumerable.Range(0, 300).Select(i => (byte)(299 - i)).ToArray();
             await peer.WriteLongValueAsync(longValue, 0, reversed);
             Assert.Equal(reversed, (await peer.ReadCharacteristicValueAsync(longValue)).Data);
+            // MTU - 2 bytes do not fit one Write Request: they go as a long write.
+            await peer.WriteValueAsync(longValue, reversed.Take(245).ToArray());
+            Assert.Equal(reversed.Take(245), (await peer.ReadCharacteristicValueAsync(longValue)).Data);
             await peer.WriteValueReliableAsync(value, 0, new byte[] { 1, 2, 3 });
             Assert.Equal(new byte[] { 1, 2, 3 }, (await peer.ReadCharacteristicValueAsync(value)).Data);
             await peer.WriteValueReliableAsync(value, 2, new byte[] { 9, 8 });
@@ -156,6 +161,12 @@ namespace Syvonor.CPD.Tests
             Assert.Equal(new byte[] { 4, 5 }, await Within(notified.Task));
             await peer.DisableNotificationsAsync(status);
             await peer.EnableIndicationsAsync(status);
+            // An indication for a handle outside the known services is still confirmed, or the
+            // peer would hold back the next one.
+            peer.RestoreServices(new ServiceCollection(Enumerable.Empty<IService>()));
+            await peer.WriteValueAsync(value, new byte[] { 7 });
+            await Task.Delay(500);
+            peer.RestoreServices(services);
             await peer.WriteValueAsync(value, new byte[] { 6 });
             Assert.Equal(new byte[] { 6 }, await Within(indicated.Task));
 

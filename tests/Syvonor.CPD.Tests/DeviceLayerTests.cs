@@ -79,6 +79,21 @@ namespace Syvonor.CPD.Tests
             Assert.Matches(messagePattern, ex.Message);
         }
 
+        [Fact]
+        public void AReadOverSeveralTransfersKeepsTheTransfersItTookWhenTheNextIsNotThereYet()
+        {
+            var transfers = new ReplyingDevice(new byte[] { 0x02, 0x01, 0x20 });
+            var device = new BufferedDevice<IDevice>(transfers, 64, 64);
+            transfers.Write();
+
+            Assert.Empty(device.Read(100));
+            transfers.Write();
+
+            byte[] transfer = new byte[64];
+            new byte[] { 0x02, 0x01, 0x20 }.CopyTo(transfer, 0);
+            Assert.Equal(transfer.Concat(transfer.Take(36)), device.Read(100));
+        }
+
         /// <summary>
         /// Test-only device: answers every write with one 64-byte transfer holding the given reply.
         /// </summary>

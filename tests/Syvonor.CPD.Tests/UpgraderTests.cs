@@ -172,6 +172,13 @@ namespace Syvonor.CPD.Tests
             _firmware.Add(Path.Combine(AppFolder, "NLW_2_22.upd"));
             Assert.Equal(1, RunSilent());
             Assert.Equal("2.20", PicVersions()[0]);
+
+            // A CPD-2 update that fails (its dongle's image is not confirmed) also gives 1.
+            File.Delete(Path.Combine(AppFolder, "NLW_2_22.upd"));
+            Dongle("c&3", "cpd-2", "2000000001", "3.5");
+            File.WriteAllText(Path.Combine(_standIn, "c&3.dongle"), File.ReadAllText(Path.Combine(_standIn, "c&3.dongle")).Replace("confirmed=1", "confirmed=0"));
+            Assert.Equal(1, RunSilent());
+            Assert.Equal("3.5", PicVersions()[2]);
         }
 
         [Fact]

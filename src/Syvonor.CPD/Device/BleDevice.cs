@@ -1758,8 +1758,8 @@ namespace Syvonor.CPD.Device
         {
             IConnection connection = EnsureConnected();
 
-            // Once a full or primary discovery has completed, its cached collection is returned
-            // unchanged until ForgetServices runs.
+            // Once a full discovery has completed, its cached collection is returned unchanged
+            // until ForgetServices runs.
             if (_fullDiscoverDone)
                 return _gattServices;
 
@@ -1889,8 +1889,6 @@ namespace Syvonor.CPD.Device
                 IEnumerable<IService> services = await connection.GetGattController().DiscoverAllServicesAsync(cancellationToken).ConfigureAwait(false);
 
                 _gattServices = new ServiceCollection(services);
-
-                _fullDiscoverDone = true;
 
                 return _gattServices;
             }
@@ -2387,10 +2385,10 @@ namespace Syvonor.CPD.Device
 
                 Logger.Info($"Len {value.Length} MTU {att.MtuSize}");
 
-                // Values of MtuSize bytes or more go through the long (prepared) write; shorter
-                // ones use a single write request. With MTU 23, a 23-byte value takes the long
-                // path and a 22-byte value does not.
-                if (value.Length >= att.MtuSize)
+                // Values longer than MtuSize - 3 (opcode and handle) go through the long (prepared)
+                // write; shorter ones use a single write request. With MTU 23, a 21-byte value
+                // takes the long path and a 20-byte value does not.
+                if (value.Length > att.MtuSize - 3)
                 {
                     Logger.Debug($"WriteValueAsync({characteristic}) - Long value detected");
                     await gatt.WriteCharacteristicLongValueAsync(characteristic.ValueHandle, value, cancellationToken)
@@ -2497,9 +2495,9 @@ namespace Syvonor.CPD.Device
 
                 Logger.Info($"Len {value.Length} MTU {att.MtuSize}");
 
-                // The threshold here is strictly greater than MtuSize, unlike the characteristic
-                // write, so a value of exactly MtuSize bytes is sent as a single write request.
-                if (value.Length > att.MtuSize)
+                // As for the characteristic write, values longer than MtuSize - 3 (opcode and
+                // handle) go through the long write.
+                if (value.Length > att.MtuSize - 3)
                 {
                     Logger.Debug($"WriteValueAsync({descriptor}) - Long value detected");
                     await gatt.WriteDescriptorLongValueAsync(descriptor.Handle, value, cancellationToken)
@@ -2728,11 +2726,12 @@ namespace Syvonor.CPD.Device
             if (service != null)
                 characteristic = service.Characteristics.FirstOrDefault(c => c.ValueHandle == e.AttributeHandle);
 
-            // A characteristic that cannot be found returns here without acknowledging the
-            // indication.
+            // A characteristic that cannot be found is still acknowledged, so the peer can send
+            // the next indication.
             if (characteristic == null)
             {
                 Logger.Error("Att_OnIndication: Characteristic not found. Perform Gatt Characteristic Discovery before subscribing to indications");
+                await e.SignalIndicationAckAsync(cancellationToken).ConfigureAwait(false);
                 return;
             }
 

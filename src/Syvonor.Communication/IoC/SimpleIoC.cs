@@ -216,8 +216,13 @@ namespace Syvonor.Communication.IoC
         {
             bool found;
             object result;
-            // A parent hit returns immediately; a local registration for the same type is only
-            // used when the parent has none.
+            // A local registration overrides the parent's; the parent is asked only when this
+            // container has none.
+            result = TryResolve(typeof(T), out found);
+            if (found)
+            {
+                return (T)result;
+            }
             if (_parent != null)
             {
                 result = _parent.TryResolve(typeof(T), out found);
@@ -225,11 +230,6 @@ namespace Syvonor.Communication.IoC
                 {
                     return (T)result;
                 }
-            }
-            result = TryResolve(typeof(T), out found);
-            if (found)
-            {
-                return (T)result;
             }
             ThrowTypeNotFoundException(typeof(T));
             // Not reached, because ThrowTypeNotFoundException always throws.

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Syvonor.Logging;
@@ -92,9 +93,15 @@ namespace Syvonor.Core.Device
 
                 var chunkBuffer = ReadDataWithMaxChunkSize(bytesToReadInChunk);
                 // A null (timeout) or empty chunk ends the read and is returned as is. Bytes
-                // already collected in outBuffer are dropped.
+                // already collected in outBuffer go back in front of the unread ones, so the next
+                // read returns them first.
                 if (chunkBuffer == null || chunkBuffer.Length == 0)
                 {
+                    if (outBufferIndex > 0)
+                    {
+                        _readBuffer = outBuffer.Take(outBufferIndex).Concat(_readBuffer.Skip(_readBufferIndex)).ToArray();
+                        _readBufferIndex = 0;
+                    }
                     return chunkBuffer;
                 }
 
@@ -190,7 +197,7 @@ namespace Syvonor.Core.Device
         public override void ResetReadBuffer()
         {
             base.ResetReadBuffer();
-            _readBufferIndex = _readChunkSize;
+            _readBufferIndex = _readBuffer?.Length ?? _readChunkSize;
         }
 
         /// <summary>

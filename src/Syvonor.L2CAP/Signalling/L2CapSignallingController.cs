@@ -102,8 +102,8 @@ namespace Syvonor.L2CAP.Signalling
                     "SendLeCreditBasedConnectionRequest(LE_PSM: {0}, sourceCID: {1}, maxSduSize: {2}, maxPduSize: {3}, initialCredits: {4})",
                     lePsm, sourceCid, maxSduSize, maxPduSize, initialCredits);
 
-                // Registered before the request is sent. A failure response cancels this
-                // registration.
+                // Registered before the request is sent. A failure response or a time-out cancels
+                // this registration.
                 _dynamicChannelDispatcher.RegisterNewChannel(ConnectionInfo.ConnectionHandle, sourceCid);
 
                 LeCreditBasedConnectionResponse response;
@@ -155,6 +155,15 @@ namespace Syvonor.L2CAP.Signalling
                 _dynamicChannels[response.DestinationCid] = assignedDestination;
 
                 return assignedDestination;
+            }
+            catch (LeCreditBasedTimeoutException)
+            {
+                if (reservedCid)
+                {
+                    _l2CapLayer.RemoveReservedChannel(sourceCid);
+                }
+                _dynamicChannelDispatcher.CancelNewChannel(ConnectionInfo.ConnectionHandle, sourceCid);
+                throw;
             }
             catch (Exception ex) when (!(ex is LeCreditBasedTimeoutException) && !(ex is LeCreditBasedConnectionRequestException))
             {
@@ -263,9 +272,9 @@ namespace Syvonor.L2CAP.Signalling
 
                     await EventHelpers.InvokeUserEventAsync(this, nameof(OnCreateChannelRequest), OnCreateChannelRequest, args, InvokeMethodAsync.StartParallel, cancellationToken).ConfigureAwait(false);
                     isHandledByClient = args.IsHandledByClient;
-                    // A rejected request gives its reserved CID back. Acceptance keeps it for the
-                    // subscribed channel.
-                    if (args.IsConnectionRejected)
+                    // A rejected or unhandled request gives its reserved CID back. Acceptance keeps
+                    // it for the subscribed channel.
+                    if (args.IsConnectionRejected || !isHandledByClient)
                     {
                         _l2CapLayer.RemoveReservedChannel(args.LocalChannelData.Cid);
                     }

@@ -82,12 +82,12 @@ namespace Syvonor.L2CAP.Signalling.Handlers
             // identifier together with the connection handle.
             var identifier = HandlerHelpers.GetNextIdentifier(_sendDisconnectIdentifierLock, ref _sendDisconnectIdentifier);
 
-            // The waiter is registered only after the send completes, so a response that arrives
-            // before the registration may find no listener.
-            await _l2CapSignallingLink.SendDisconnectRequestAsync(connectionHandle, identifier, sourceCid, destinationCid, cancellationToken).ConfigureAwait(false);
-
+            // The waiter is registered before the request is sent, so a response that arrives
+            // before the send completes still finds it.
             using (var waiter = _signallingResponseQueue.GetWaiterForCommand<L2CapSignallingDisconnectResponse>(connectionHandle, identifier, L2CapSignallingOpcode.DisconnectionResponse))
             {
+                await _l2CapSignallingLink.SendDisconnectRequestAsync(connectionHandle, identifier, sourceCid, destinationCid, cancellationToken).ConfigureAwait(false);
+
                 // A null result means no response came within the timeout.
                 var rsp = waiter.WaitForResponse(timeout);
 

@@ -180,23 +180,22 @@ namespace Syvonor.L2CAP.Signalling.Handlers
                     connectTimeout);
             }
 
-            await _l2CapSignallingLink.SendLeCreditBasedConnectionRequestAsync(connectionHandle,
-                identifier,
-                lePsm,
-                sourceCid,
-                maxSduSize,
-                maxPduSize,
-                initialCredits,
-                cancellationToken).ConfigureAwait(false);
-
-            // The waiter is registered only after the send has completed. A reply that arrives in
-            // between depends on the queue keeping it for a later waiter. The using block removes
-            // the registration on both success and timeout.
+            // The waiter is registered before the request is sent, so a reply that arrives before
+            // the send completes still finds it.
             using (var waiter = _signallingResponseQueue.GetWaiterForCommand<LeCreditBasedConnectionResponse>(
                 connectionHandle,
                 identifier,
                 L2CapSignallingOpcode.LeCreditBasedConnectionResponse))
             {
+                await _l2CapSignallingLink.SendLeCreditBasedConnectionRequestAsync(connectionHandle,
+                    identifier,
+                    lePsm,
+                    sourceCid,
+                    maxSduSize,
+                    maxPduSize,
+                    initialCredits,
+                    cancellationToken).ConfigureAwait(false);
+
                 // This is a synchronous wait inside an async method, so the calling thread is
                 // blocked for up to connectTimeout.
                 var response = waiter.WaitForResponse(connectTimeout);
