@@ -161,9 +161,10 @@ namespace Syvonor.CPD.Tests
             Assert.Equal(new byte[] { 4, 5 }, await Within(notified.Task));
             await peer.DisableNotificationsAsync(status);
             await peer.EnableIndicationsAsync(status);
-            // An indication for a handle outside the known services is still confirmed, or the
-            // peer would hold back the next one.
-            peer.RestoreServices(new ServiceCollection(Enumerable.Empty<IService>()));
+            // An indication for a characteristic not discovered is still confirmed, or the peer
+            // would hold back the next one.
+            peer.ForgetServices();
+            await peer.DiscoverPrimaryServicesAsync();
             await peer.WriteValueAsync(value, new byte[] { 7 });
             await Task.Delay(500);
             peer.RestoreServices(services);
